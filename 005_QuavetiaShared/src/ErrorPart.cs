@@ -1,0 +1,4 @@
+namespace Quavetia.Shared
+{
+    public enum ErrorPart { Name, Value, All }
+}

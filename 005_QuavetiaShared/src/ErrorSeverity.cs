@@ -1,0 +1,4 @@
+namespace Quavetia.Shared
+{
+    public enum ErrorSeverity { Error, Warning }
+}
