@@ -81,9 +81,8 @@ namespace Quavetia.Generator
                     // is opened.
                     if (string.IsNullOrEmpty(Path.GetFileName(path)))
                         throw new Exception("Invalid file path specified for the generator's output: " + path);
-                    // OpenOrCreate does not truncate, so output shorter than an existing file
-                    // leaves old bytes at the end.
-                    xsl.Transform(model, args, stream = File.Open(path, FileMode.OpenOrCreate));
+                    // Create truncates an existing file, so no old bytes are left at the end.
+                    xsl.Transform(model, args, stream = File.Open(path, FileMode.Create));
                 } catch (XsltException ex) {
                     dummy = null;
                     string error = ex.Message;

@@ -136,8 +136,8 @@ namespace Quavetia.Generator
 
                     // run the transformation
                     LogMessage(MessageImportance.Normal, "Running transformation...");
-                    // The same model reader is handed to every generator in turn.
-                    engine.Run(modelRdr);
+                    // Each generator reads the model from a reader of its own.
+                    engine.Run(model.CreateReader());
                 }
                 catch (Exception ex) {
                     LogError("Generating {0} failed: {1}", name, ex.Message);

@@ -46,7 +46,7 @@ namespace Quavetia.Generator
                 Uri outUri = new Uri(baseUri, href);
                 // The path is taken unescaped from the resolved URI, so relative hrefs resolve
                 // against the stylesheet's base.
-                string path = outUri.GetComponents(UriComponents.Path, UriFormat.Unescaped);
+                string path = outUri.LocalPath;
 
                 task.LogMessage(Microsoft.Build.Framework.MessageImportance.Normal, "Writing file \"{0}\"", path);
                 return new ResultSerializer(path, task);
