@@ -165,6 +165,29 @@ namespace EnvDTE
 		new IEnumerator GetEnumerator();
 	}
 
+	[ComImport, Guid("26F6CC4B-7A48-4E4D-8AF5-9E960232E05F"), TypeIdentifier]
+	public interface Solution
+	{
+		SolutionBuild SolutionBuild
+		{
+			[DispId(38)]
+			[return: MarshalAs(UnmanagedType.Interface)]
+			get;
+		}
+
+		Projects Projects
+		{
+			[DispId(41)]
+			[return: MarshalAs(UnmanagedType.Interface)]
+			get;
+		}
+	}
+
+	[ComImport, Guid("0B48100A-473E-433C-AB8F-66B9739AB620"), TypeIdentifier]
+	public interface ProjectItem
+	{
+	}
+
 	[ComImport, DefaultMember("Name"), Guid("04A72314-32E9-48E2-9B87-A63603454F3E"), TypeIdentifier]
 	public interface _DTE
 	{
