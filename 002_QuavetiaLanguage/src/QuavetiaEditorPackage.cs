@@ -67,7 +67,7 @@ namespace Quavetia.Language {
 			base.Initialize();
 			// Request the XML language service. Note that we do not need
 			// to keep a reference to it, as it is discoverable through the services container.
-			GetService(typeof(IXmlLanguage));
+			GetService(typeof(Microsoft.XmlEditor.IXmlLanguage));
 			// Instantiate the Editor factory.
 			// This will in turn instantate the editor itself.
 			QuavetiaEditorFactory factory = new QuavetiaEditorFactory(this);
@@ -78,7 +78,7 @@ namespace Quavetia.Language {
             DTE dte = (DTE)GetService(typeof(DTE));
 			// The license lookup is given the main window handle, so any UI it shows is owned by
 			// the IDE window; the DTE service must already be available here.
-			QuavetiaLicense license = QuavetiaLicense.GetCurrentLicense(new IntPtr(dte.MainWindow.HWnd));
+			QuavetiaLicense license = QuavetiaLicense.GetCurrentLicense(dte.MainWindow.HWnd);
 			// Without the "editor" feature the factory is created and sited but never registered,
 			// so .xom files fall back to whatever other editor the shell picks.
 			if (license.IsFeatureEnabled("editor"))

@@ -69,7 +69,7 @@ namespace Quavetia.Language
       EnvDTE.DTE vs = (EnvDTE.DTE)GetService(typeof(EnvDTE.DTE));
       // The licence lookup is given the main window handle, presumably as an owner for any licence
       // UI it shows.
-      return QuavetiaLicense.GetCurrentLicense(new IntPtr(((EnvDTE._DTE)vs).MainWindow.HWnd));
+      return QuavetiaLicense.GetCurrentLicense(((EnvDTE._DTE)vs).MainWindow.HWnd);
     }
 
     /// <summary>

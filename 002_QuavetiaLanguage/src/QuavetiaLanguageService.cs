@@ -73,19 +73,19 @@ namespace Quavetia.Language
           if (stag != null)  // if this is a tag for error on attribute
             tag = stag.Attribute != null ? (XmlNode)stag.Attribute : stag.Element;
           // get the source context in the most specific way possible
-          SourceContext span = part == ErrorPart.Element && tag.Name != null ? tag.Name.SourceContext :
-            part == ErrorPart.Attribute && tag.Value != null ? tag.Value.SourceContext : tag.SourceContext;
+          SourceContext span = part == ErrorPart.Name && tag.Name != null ? tag.Name.SourceContext :
+            part == ErrorPart.Value && tag.Value != null ? tag.Value.SourceContext : tag.SourceContext;
           Microsoft.VisualStudio.Package.Severity severity = sev == ErrorSeverity.Error ? Microsoft.VisualStudio.Package.Severity.Error : Microsoft.VisualStudio.Package.Severity.Warning;
           base.AddError(node.BaseURI, message, span.GetTextSpan(), severity);
         }
       }
     }
 
-    public override void AddError(string path, string message, TextSpan context, Microsoft.VisualStudio.Package.Severity sev)
+    public override void AddError(string path, string message, TextSpan context, Microsoft.VisualStudio.Package.Severity sev, TaskCategory category)
     {
       // The given severity is ignored and everything is reported as an error, because warnings do
       // not show up in the list.
-      base.AddError(path, message, context, Microsoft.VisualStudio.Package.Severity.Error);  // we should always report errors, because warnings are not being reported at all
+      base.AddError(path, message, context, Microsoft.VisualStudio.Package.Severity.Error, category);  // we should always report errors, because warnings are not being reported at all
     }
 
     /// <summary>
@@ -115,7 +115,7 @@ namespace Quavetia.Language
       TextSpan[] span = new TextSpan[] { src.GetDocumentSpan() };
       // Only regions created by a client are enumerated, so regions made elsewhere are not updated
       // or invalidated by this code.
-      session.EnumHiddenRegions((uint)(FIND_HIDDEN_REGION_FLAGS.FHR_BY_CLIENT_DATA), 0, span, out enumRegions);
+      session.EnumHiddenRegions((uint)(FIND_HIDDEN_REGION_FLAGS.FHR_BY_CLIENT_DATA), IntPtr.Zero, span, out enumRegions);
       uint countRegions = 0;
       if (enumRegions != null)
         enumRegions.GetCount(out countRegions);
@@ -153,7 +153,7 @@ namespace Quavetia.Language
             dwState = (uint)(IsCollapseDefinition(element) && (!src.CompletedFirstParse || collapseToDefs) ?
                         HIDDEN_REGION_STATE.hrsDefault : HIDDEN_REGION_STATE.hrsExpanded),
             pszBanner = "...",
-            iType = (int)(HIDDEN_TYPE.hrtCollapsible),
+            iType = (int)(HIDDEN_REGION_TYPE.hrtCollapsible),
             tsHiddenText = new Microsoft.VisualStudio.TextManager.Interop.TextSpan()
             {
               iStartLine = start.StartLine,
@@ -505,11 +505,11 @@ namespace Quavetia.Language
       Source csrc = base.GetSource(req.View);
       TaskProvider.TaskCollection tasks = csrc.GetTaskProvider().Tasks;
 
-      List<Task> tasksCopy = new List<Task>();
+      List<TaskListItem> tasksCopy = new List<TaskListItem>();
 
       // The collection can't be changed while it is being enumerated, so replacements go into a
       // copy that is swapped in after the loop.
-      foreach (Task t in tasks)
+      foreach (TaskListItem t in tasks)
       {
         DocumentTask tsk = t as DocumentTask;
         if (tsk != null) // This is a task we want to process. Replace it with our own.  
@@ -537,7 +537,7 @@ namespace Quavetia.Language
       // Now that we are done iterating the collection, we can modify it. Clear the collection.  
       tasks.Clear();
       // Put our built list of tasks in its place.  
-      foreach (Task t in tasksCopy)
+      foreach (TaskListItem t in tasksCopy)
       {
         tasks.Add(t);
       }

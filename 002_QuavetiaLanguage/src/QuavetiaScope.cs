@@ -6,6 +6,7 @@ using System.IO;
 using System.Xml;
 using System.Xml.XPath;
 using System.Xml.Xsl;
+using AuthoringScope = Microsoft.VisualStudio.Package.AuthoringScope;
 
 namespace Quavetia.Language
 {

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using System.Xml;
 using System.Xml.XPath;
 using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.Package;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -53,18 +54,18 @@ namespace Quavetia.Language
                 // Passing false keeps status queries from parsing. Before the first parse there is
                 // no node, so the command stays hidden.
                 if (cmd == (uint)VSConstants.VSStd97CmdID.FindReferences && IsReferencesSupported(GetCurrentNode(false)))
-                    return VSConstants.MSOCMDF_SUPPORTED | VSConstants.MSOCMDF_ENABLED;
+                    return (int)OLECMDF.OLECMDF_SUPPORTED | (int)OLECMDF.OLECMDF_ENABLED;
                 // The Object Browser command is kept invisible in this editor.
-                if (cmd == (uint)VSConstants.VSStd97CmdID.ObjectsBrowser)
-                    return VSConstants.MSOCMDF_INVISIBLE | VSConstants.MSOCMDF_SUPPORTED;
+                if (cmd == (uint)VSConstants.VSStd97CmdID.ObjectBrowser)
+                    return (int)OLECMDF.OLECMDF_INVISIBLE | (int)OLECMDF.OLECMDF_SUPPORTED;
             }
             if (guidCmdGroup == VsMenus.guidStandardCommandSet2K && cmd == (uint)VSConstants.VSStd2KCmdID.RENAME)
             {
                 // Rename is always reported as supported, but it is enabled only on nodes
                 // annotated with supports-rename.
-                int ret = VSConstants.MSOCMDF_SUPPORTED;
+                int ret = (int)OLECMDF.OLECMDF_SUPPORTED;
                 if (IsRenameSupported(GetCurrentNode(false)))
-                    ret |= VSConstants.MSOCMDF_ENABLED;
+                    ret |= (int)OLECMDF.OLECMDF_ENABLED;
                 return ret;
             }
             return base.QueryCommandStatus(ref guidCmdGroup, cmd);

@@ -10,3 +10,17 @@ namespace System.Windows
         public static Application Current { get { return null; } }
     }
 }
+
+namespace System.Windows
+{
+    /// <summary>
+    /// Read when the Visual Studio SDK's resources are looked up.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Assembly)]
+    public sealed class ThemeInfoAttribute : Attribute
+    {
+        public ThemeInfoAttribute(ResourceDictionaryLocation themeDictionaryLocation, ResourceDictionaryLocation genericDictionaryLocation) { }
+    }
+
+    public enum ResourceDictionaryLocation { None, SourceAssembly, ExternalAssembly }
+}
