@@ -15,8 +15,7 @@ namespace Quavetia.Tests
         public LanguageTests()
         {
             License.SeatBlank();
-            host.Add<Microsoft.XmlEditor.Package>(typeof(Microsoft.XmlEditor.Package), language);
-            ((IVsPackage)language).SetSite(host);
+            host.AddLanguagePackage(language);
         }
 
         public void Dispose()

@@ -791,7 +791,7 @@ namespace Quavetia.Language
         public XPathIterator(XPathNodeIterator iter)
         {
             while (iter.MoveNext())
-                nodes.Add(iter.Current);
+                nodes.Add(iter.Current.Clone());
         }
 
         public override int Count
@@ -804,10 +804,15 @@ namespace Quavetia.Language
             return nodes.GetEnumerator();
         }
 
+        private XPathIterator(List<XPathNavigator> nodes)
+        {
+            this.nodes = nodes;
+        }
+
         public override XPathNodeIterator Clone()
         {
-            // Cloning copies the node list and starts at position -1.
-            return new XPathIterator(this);
+            // Cloning shares the whole node list and starts at position -1.
+            return new XPathIterator(nodes);
         }
 
         public override XPathNavigator Current

@@ -17,8 +17,7 @@ namespace VisualStudio.StandIn
             Application.DoEvents();
 
             QuavetiaLanguagePackage language = new QuavetiaLanguagePackage();
-            host.Add<Microsoft.XmlEditor.Package>(typeof(Microsoft.XmlEditor.Package), language);
-            ((Microsoft.VisualStudio.Shell.Interop.IVsPackage)language).SetSite(host);
+            host.AddLanguagePackage(language);
 
             QuavetiaEditorPackage editor = new QuavetiaEditorPackage();
             ((Microsoft.VisualStudio.Shell.Interop.IVsPackage)editor).SetSite(host);

@@ -2,12 +2,16 @@
 // It is a service provider that answers what the packages and the language service ask for, each
 // service a small object behind a ComProxy: the DTE with a main window (a real WinForms window),
 // the editor registration service, the XML language, the language package as the XML editor
-// package service, and an output window pane.
+// package service, an output window pane, the solution, the running document table, the object
+// manager and the opening of documents.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
 
 namespace VisualStudio.StandIn
@@ -20,6 +24,9 @@ namespace VisualStudio.StandIn
         public Form MainWindow = new Form { Text = "Visual Studio (stand-in)", Width = 800, Height = 600 };
         public Dictionary<Guid, IVsEditorFactory> Editors = new Dictionary<Guid, IVsEditorFactory>();
         public StringBuilder Output = new StringBuilder();
+        public VsSolution Solution = new VsSolution();
+        public Dictionary<string, Document> Documents = new Dictionary<string, Document>();
+        public Dictionary<uint, IVsSimpleLibrary2> Libraries = new Dictionary<uint, IVsSimpleLibrary2>();
 
         public VsHost()
         {
@@ -27,6 +34,10 @@ namespace VisualStudio.StandIn
             Add<IVsRegisterEditors>(typeof(SVsRegisterEditors), this);
             Add<IVsOutputWindow>(typeof(SVsOutputWindow), this);
             Add<IVsActivityLog>(typeof(SVsActivityLog), this);
+            Add<IVsSolution>(typeof(SVsSolution), Solution);
+            Services[typeof(SVsRunningDocumentTable).GUID] = ComProxy.Create<IVsRunningDocumentTable>(this, typeof(IVsRunningDocumentTable4));
+            Add<IVsObjectManager2>(typeof(SVsObjectManager), this);
+            Add<IVsUIShellOpenDocument>(typeof(SVsUIShellOpenDocument), this);
             Add<Microsoft.XmlEditor.IXmlLanguage>(typeof(Microsoft.XmlEditor.IXmlLanguage), new Microsoft.XmlEditor.XmlLanguageService());
         }
 
@@ -75,6 +86,131 @@ namespace VisualStudio.StandIn
         public int OutputStringThreadSafe(string text)
         {
             Output.Append(text);
+            return 0;
+        }
+
+        /// <summary>
+        /// Offers the language package as the XML editor package, and as the package that sites
+        /// the language service, and sites it.
+        /// </summary>
+        public void AddLanguagePackage(Microsoft.XmlEditor.Package package)
+        {
+            Services[typeof(Microsoft.XmlEditor.Package).GUID] = package;
+            Services[typeof(Microsoft.VisualStudio.Shell.Package).GUID] = package;
+            ((IVsPackage)package).SetSite(this);
+        }
+
+        /// <summary>
+        /// Adds a project over a folder to the solution.
+        /// </summary>
+        public VsProject AddProject(string name, string folder)
+        {
+            VsProject project = new VsProject(name, Path.GetFullPath(folder));
+            Solution.Projects.Add(project);
+            return project;
+        }
+
+        /// <summary>
+        /// Opens a document (a file path or URI) in the given editor, or gives the open one.
+        /// </summary>
+        public Document Open(string file, Guid editor)
+        {
+            string path = FullPath(file);
+            Document doc;
+            if (!Documents.TryGetValue(path, out doc) || doc.Closed)
+            {
+                VsProject project = Solution.Projects.FirstOrDefault(p => path.StartsWith(p.Folder + Path.DirectorySeparatorChar));
+                Documents[path] = doc = new Document(path, File.ReadAllText(path), editor, project == null ? null : project.Hierarchy);
+            }
+            return doc;
+        }
+
+        private static string FullPath(string file)
+        {
+            Uri uri;
+            return Path.GetFullPath(Uri.TryCreate(file, UriKind.Absolute, out uri) && uri.IsFile ? uri.LocalPath : file);
+        }
+
+        private Document OpenDocument(string file)
+        {
+            Document doc;
+            return Documents.TryGetValue(FullPath(file), out doc) && !doc.Closed ? doc : null;
+        }
+
+        // IVsRunningDocumentTable and IVsRunningDocumentTable4, whose cookies are 1 + the index of the document
+        public bool IsMonikerValid(string file)
+        {
+            return OpenDocument(file) != null;
+        }
+
+        public uint GetDocumentCookie(string file)
+        {
+            return (uint)Documents.Values.ToList().IndexOf(OpenDocument(file)) + 1;
+        }
+
+        public void GetDocumentHierarchyItem(uint cookie, out IVsHierarchy hierarchy, out uint item)
+        {
+            hierarchy = Documents.Values.ElementAt((int)cookie - 1).Hierarchy;
+            item = 1;
+        }
+
+        public int FindAndLockDocument(uint lockType, string file, out IVsHierarchy hierarchy, out uint item, out IntPtr docData, out uint cookie)
+        {
+            Document doc = OpenDocument(file);
+            hierarchy = doc == null ? null : doc.Hierarchy;
+            item = cookie = 0;
+            docData = doc == null ? IntPtr.Zero : Marshal.GetIUnknownForObject(doc.Buffer);
+            return doc == null ? 1 : 0;
+        }
+
+        // IVsObjectManager2
+        public int RegisterSimpleLibrary(IVsSimpleLibrary2 library, out uint cookie)
+        {
+            Libraries[cookie = (uint)Libraries.Count + 1] = library;
+            return 0;
+        }
+
+        public int UnregisterLibrary(uint cookie)
+        {
+            Libraries.Remove(cookie);
+            return 0;
+        }
+
+        // IVsUIShellOpenDocument
+        public int MapLogicalView(ref Guid editor, ref Guid logicalView, out string physicalView)
+        {
+            physicalView = null;
+            return 0;
+        }
+
+        public int IsSpecificDocumentViewOpen(IVsUIHierarchy hierarchy, uint item, string file, ref Guid editor, string physicalView,
+            uint flags, out IVsUIHierarchy openHierarchy, out uint openItem, out IVsWindowFrame frame)
+        {
+            Document doc = OpenDocument(file);
+            openHierarchy = doc == null ? null : (IVsUIHierarchy)doc.Hierarchy;
+            openItem = 1;
+            frame = doc != null && doc.Editor == editor ? doc.Frame : null;
+            return frame == null ? 1 : 0;
+        }
+
+        public int OpenDocumentViaProjectWithSpecific(string file, uint flags, ref Guid editor, string physicalView, ref Guid logicalView,
+            out Microsoft.VisualStudio.OLE.Interop.IServiceProvider provider, out IVsUIHierarchy hierarchy, out uint item, out IVsWindowFrame frame)
+        {
+            Document doc = Open(file, editor);
+            provider = this;
+            hierarchy = (IVsUIHierarchy)doc.Hierarchy;
+            item = 1;
+            frame = doc.Frame;
+            return 0;
+        }
+
+        public int IsDocumentOpen(IVsUIHierarchy hierarchy, uint item, string file, ref Guid logicalView, uint flags,
+            out IVsUIHierarchy openHierarchy, uint[] openItem, out IVsWindowFrame frame, out int open)
+        {
+            Document doc = OpenDocument(file);
+            openHierarchy = doc == null ? null : (IVsUIHierarchy)doc.Hierarchy;
+            frame = doc == null ? null : doc.Frame;
+            open = doc == null ? 0 : 1;
             return 0;
         }
 
