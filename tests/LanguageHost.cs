@@ -29,12 +29,22 @@ namespace Quavetia.Tests
             Host.AddLanguagePackage(Package);
             Service = (QuavetiaLanguageService)Package.LoadManagedClass(Const.GuidQuavetiaLanguage, new Version(1, 0), typeof(QuavetiaLanguageService));
             Service.SetSite(Host);
+            Host.Language = Service;
 
             Directory.CreateDirectory(Folder);
             foreach (string f in Directory.GetFiles(SharedTests.Data("project")))
                 System.IO.File.Copy(f, Path.Combine(Folder, Path.GetFileName(f)));
             Project = Host.AddProject("Model", Folder);
             Service.RegisterProject(Project.Hierarchy, Project.Guid, Path.Combine(Folder, "*.xsd"));
+        }
+
+        /// <summary>
+        /// Lets the language service's parse results come in, until the condition holds.
+        /// </summary>
+        public void Pump(Func<bool> until)
+        {
+            for (DateTime end = DateTime.Now.AddSeconds(10); !until() && DateTime.Now < end; System.Threading.Thread.Sleep(20))
+                Host.Idle();
         }
 
         public string File(string name) { return Path.Combine(Folder, name); }

@@ -2,7 +2,8 @@
 // that lets a small object answer one of Visual Studio's large interop interfaces. Each call goes
 // to the target's public method of the same name and parameter count; a method the target lacks
 // answers E_NOTIMPL (or the return type's default). The proxy can be cast to the interfaces it was
-// made for and to those the target implements.
+// made for and to those the target implements, or, when made for any interface, to every COM
+// interface.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -18,6 +19,7 @@ namespace VisualStudio.StandIn
 
         private object target;
         private Type[] types;
+        private bool anyInterface;
 
         private ComProxy(object target, Type[] types) : base(types[0])
         {
@@ -28,6 +30,14 @@ namespace VisualStudio.StandIn
         public static T Create<T>(object target, params Type[] more)
         {
             return (T)new ComProxy(target, new[] { typeof(T) }.Concat(more).ToArray()).GetTransparentProxy();
+        }
+
+        /// <summary>
+        /// Makes a proxy that can be cast to every COM interface.
+        /// </summary>
+        public static T CreateForAny<T>(object target)
+        {
+            return (T)new ComProxy(target, new[] { typeof(T) }) { anyInterface = true }.GetTransparentProxy();
         }
 
         public static object Create(object target, params Type[] types)
@@ -75,7 +85,8 @@ namespace VisualStudio.StandIn
 
         public bool CanCastTo(Type fromType, object o)
         {
-            return types.Any(t => fromType.IsAssignableFrom(t)) || fromType.IsInstanceOfType(target);
+            return types.Any(t => fromType.IsAssignableFrom(t)) || fromType.IsInstanceOfType(target)
+                || anyInterface && fromType.IsInterface && fromType.IsImport;
         }
     }
 }

@@ -127,7 +127,8 @@ namespace VisualStudio.StandIn
     }
 
     /// <summary>
-    /// A document open in an editor: its text buffer, its text view and its window frame.
+    /// A document open in an editor: its text buffer, its code window with one text view, and its
+    /// window frame.
     /// </summary>
     public class Document
     {
@@ -141,6 +142,10 @@ namespace VisualStudio.StandIn
         public IVsTextLines Buffer;
         public IVsTextView View;
         public IVsWindowFrame Frame;
+        public IVsCodeWindow CodeWindow;
+        public Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget CommandFilter;
+        public IVsHiddenTextSession HiddenTextSession;
+        public List<HiddenRegion> Regions = new List<HiddenRegion>();
 
         public Document(string path, string text, Guid editor, IVsHierarchy hierarchy)
         {
@@ -148,9 +153,11 @@ namespace VisualStudio.StandIn
             Text = text;
             Editor = editor;
             Hierarchy = hierarchy;
-            Buffer = ComProxy.Create<IVsTextLines>(this, typeof(IVsTextBuffer), typeof(IVsUserData));
-            View = ComProxy.Create<IVsTextView>(this);
-            Frame = ComProxy.Create<IVsWindowFrame>(this);
+            Buffer = ComProxy.CreateForAny<IVsTextLines>(this);
+            View = ComProxy.CreateForAny<IVsTextView>(this);
+            Frame = ComProxy.CreateForAny<IVsWindowFrame>(this);
+            CodeWindow = ComProxy.CreateForAny<IVsCodeWindow>(this);
+            HiddenTextSession = ComProxy.Create<IVsHiddenTextSession>(this);
         }
 
         private int[] LineStarts()
@@ -246,6 +253,100 @@ namespace VisualStudio.StandIn
         }
 
         public int Show() { return 0; }
+
+        public int SetGuidProperty(int property, ref Guid value) { return 0; }
+
+        // code window, which gives its frame as a service
+        public int GetPrimaryView(out IVsTextView view) { view = View; return 0; }
+
+        public int GetSecondaryView(out IVsTextView view) { view = null; return VSConstants.E_FAIL; }
+
+        public int QueryService(ref Guid service, ref Guid riid, out IntPtr obj)
+        {
+            obj = service == typeof(SVsWindowFrame).GUID ? Marshal.GetIUnknownForObject(Frame) : IntPtr.Zero;
+            return obj == IntPtr.Zero ? VSConstants.E_NOINTERFACE : 0;
+        }
+
+        public int AddCommandFilter(Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget filter, out Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget next)
+        {
+            CommandFilter = filter;
+            next = ComProxy.Create<Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget>(new object());
+            return 0;
+        }
+
+        // hidden text session: the outlining regions
+        public int EnumHiddenRegions(uint flags, IntPtr cookie, TextSpan[] span, out IVsEnumHiddenRegions regions)
+        {
+            Regions.RemoveAll(r => r.Invalid);
+            regions = ComProxy.Create<IVsEnumHiddenRegions>(new RegionEnumerator(Regions.ToList()));
+            return 0;
+        }
+
+        public int AddHiddenRegions(uint flags, int count, NewHiddenRegion[] regions, IVsEnumHiddenRegions[] added)
+        {
+            Regions.AddRange(regions.Take(count).Select(r => new HiddenRegion { Region = r }));
+            return 0;
+        }
+
+        public class HiddenRegion
+        {
+            public NewHiddenRegion Region;
+            public bool Invalid;
+            public IVsHiddenRegion Proxy;
+            public HiddenRegion() { Proxy = ComProxy.Create<IVsHiddenRegion>(this); }
+            public int GetSpan(TextSpan[] span) { span[0] = Region.tsHiddenText; return 0; }
+            public int SetState(uint state, uint flags) { Region.dwState = state; return 0; }
+            public int GetState(out uint state) { state = Region.dwState; return 0; }
+            public int Invalidate(uint flags) { Invalid = true; return 0; }
+            public int GetBanner(out string banner) { banner = Region.pszBanner; return 0; }
+            public int GetClientData(out IntPtr data) { data = Region.dwClient; return 0; }
+        }
+
+        private class RegionEnumerator
+        {
+            private List<HiddenRegion> regions;
+            private int next;
+            public RegionEnumerator(List<HiddenRegion> regions) { this.regions = regions; }
+            public int GetCount(out uint count) { count = (uint)regions.Count; return 0; }
+            public int Next(uint count, IVsHiddenRegion[] result, out uint fetched)
+            {
+                fetched = 0;
+                while (fetched < count && next < regions.Count) result[fetched++] = regions[next++].Proxy;
+                return fetched == count ? 0 : 1;
+            }
+            public int Reset() { next = 0; return 0; }
+        }
+
+        // line markers of the buffer (such as those of the error list's tasks)
+        public int CreateLineMarker(int type, int startLine, int startIndex, int endLine, int endIndex, IVsTextMarkerClient client, IVsTextLineMarker[] marker)
+        {
+            marker[0] = ComProxy.Create<IVsTextLineMarker>(new LineMarker
+            {
+                Type = type,
+                Span = new TextSpan { iStartLine = startLine, iStartIndex = startIndex, iEndLine = endLine, iEndIndex = endIndex }
+            });
+            return 0;
+        }
+
+        public class LineMarker
+        {
+            public int Type;
+            public TextSpan Span;
+            public int GetType(out int type) { type = Type; return 0; }
+            public int GetCurrentSpan(TextSpan[] span) { span[0] = Span; return 0; }
+            public int Invalidate() { return 0; }
+            public int UnadviseClient() { return 0; }
+        }
+
+        // connection points of the buffer's events, which are not raised here
+        public void FindConnectionPoint(ref Guid events, out Microsoft.VisualStudio.OLE.Interop.IConnectionPoint point)
+        {
+            point = ComProxy.CreateForAny<Microsoft.VisualStudio.OLE.Interop.IConnectionPoint>(this);
+        }
+
+        public void Advise(object sink, out uint cookie) { cookie = 1; }
+
+        public void Unadvise(uint cookie) { }
 
         public int CloseFrame(uint options)
         {

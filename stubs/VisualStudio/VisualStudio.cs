@@ -27,6 +27,8 @@ namespace VisualStudio.StandIn
         public VsSolution Solution = new VsSolution();
         public Dictionary<string, Document> Documents = new Dictionary<string, Document>();
         public Dictionary<uint, IVsSimpleLibrary2> Libraries = new Dictionary<uint, IVsSimpleLibrary2>();
+        /// <summary>The language service of the documents opened with another editor than the XML one.</summary>
+        public Microsoft.VisualStudio.TextManager.Interop.IVsLanguageInfo Language;
 
         public VsHost()
         {
@@ -38,6 +40,10 @@ namespace VisualStudio.StandIn
             Services[typeof(SVsRunningDocumentTable).GUID] = ComProxy.Create<IVsRunningDocumentTable>(this, typeof(IVsRunningDocumentTable4));
             Add<IVsObjectManager2>(typeof(SVsObjectManager), this);
             Add<IVsUIShellOpenDocument>(typeof(SVsUIShellOpenDocument), this);
+            Add<IVsTaskList>(typeof(SVsErrorList), this);
+            Add<IVsTaskList>(typeof(SVsTaskList), this);
+            Services[typeof(Microsoft.VisualStudio.TextManager.Interop.SVsTextManager).GUID] = ComProxy.CreateForAny<Microsoft.VisualStudio.TextManager.Interop.IVsTextManager>(this);
+            Services[typeof(SLocalRegistry).GUID] = ComProxy.Create<ILocalRegistry>(this, typeof(ILocalRegistry2), typeof(ILocalRegistry3), typeof(ILocalRegistry4));
             Add<Microsoft.XmlEditor.IXmlLanguage>(typeof(Microsoft.XmlEditor.IXmlLanguage), new Microsoft.XmlEditor.XmlLanguageService());
         }
 
@@ -90,11 +96,23 @@ namespace VisualStudio.StandIn
         }
 
         /// <summary>
+        /// Visual Studio's idle time, in which the language service runs the work queued for the
+        /// main thread, such as the handling of parse results.
+        /// </summary>
+        public void Idle()
+        {
+            Application.DoEvents();
+            Microsoft.VisualStudio.Package.LanguageService service = Language as Microsoft.VisualStudio.Package.LanguageService;
+            if (service != null) service.OnIdle(true);
+        }
+
+        /// <summary>
         /// Offers the language package as the XML editor package, and as the package that sites
         /// the language service, and sites it.
         /// </summary>
         public void AddLanguagePackage(Microsoft.XmlEditor.Package package)
         {
+            Registration.RegisterLanguageServices(package.GetType());
             Services[typeof(Microsoft.XmlEditor.Package).GUID] = package;
             Services[typeof(Microsoft.VisualStudio.Shell.Package).GUID] = package;
             ((IVsPackage)package).SetSite(this);
@@ -121,6 +139,14 @@ namespace VisualStudio.StandIn
             {
                 VsProject project = Solution.Projects.FirstOrDefault(p => path.StartsWith(p.Folder + Path.DirectorySeparatorChar));
                 Documents[path] = doc = new Document(path, File.ReadAllText(path), editor, project == null ? null : project.Hierarchy);
+                Microsoft.VisualStudio.TextManager.Interop.IVsCodeWindowManager manager;
+                if (Language != null && editor != Microsoft.XmlEditor.Package.XmlTextEditorGuid
+                    && Language.GetCodeWindowManager(doc.CodeWindow, out manager) == 0)
+                {
+                    manager.AddAdornments();
+                    // the view of the document just opened is the active one
+                    ((Microsoft.VisualStudio.Package.LanguageService)Language).OnActiveViewChanged(doc.View);
+                }
             }
             return doc;
         }
@@ -162,6 +188,53 @@ namespace VisualStudio.StandIn
             docData = doc == null ? IntPtr.Zero : Marshal.GetIUnknownForObject(doc.Buffer);
             return doc == null ? 1 : 0;
         }
+
+        /// <summary>The root of the stand-in's registry settings, under the current user.</summary>
+        public const string RegistryRoot = @"Software\Microsoft\VisualStudio\StandIn";
+
+        // ILocalRegistry4
+        public int GetLocalRegistryRootEx(uint type, out uint handle, out string root)
+        {
+            handle = 0x80000001; // HKEY_CURRENT_USER
+            root = RegistryRoot;
+            return 0;
+        }
+
+        // ILocalRegistry: Visual Studio's own objects (such as the method tip window) are not made here
+        public int CreateInstance(Guid clsid, object outer, ref Guid riid, uint flags, out IntPtr obj)
+        {
+            obj = IntPtr.Zero;
+            return 0;
+        }
+
+        // IVsHiddenTextManager: each document has its session
+        public int GetHiddenTextSession(object buffer, out Microsoft.VisualStudio.TextManager.Interop.IVsHiddenTextSession session)
+        {
+            Document doc = Documents.Values.FirstOrDefault(d => d.Buffer == buffer);
+            session = doc == null ? null : doc.HiddenTextSession;
+            return doc == null ? VSConstants.E_FAIL : 0;
+        }
+
+        // IVsTaskList of the error list, whose providers' tasks are read by the providers' owners here
+        public int RegisterTaskProvider(IVsTaskProvider provider, out uint cookie)
+        {
+            cookie = 1;
+            return 0;
+        }
+
+        public int RefreshTasks(uint cookie) { return 0; }
+
+        public int UnregisterTaskProvider(uint cookie) { return 0; }
+
+        // connection points of the text manager's events, which are not raised here
+        public void FindConnectionPoint(ref Guid events, out Microsoft.VisualStudio.OLE.Interop.IConnectionPoint point)
+        {
+            point = ComProxy.CreateForAny<Microsoft.VisualStudio.OLE.Interop.IConnectionPoint>(this);
+        }
+
+        public void Advise(object sink, out uint cookie) { cookie = 1; }
+
+        public void Unadvise(uint cookie) { }
 
         // IVsObjectManager2
         public int RegisterSimpleLibrary(IVsSimpleLibrary2 library, out uint cookie)

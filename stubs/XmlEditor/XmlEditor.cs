@@ -282,7 +282,7 @@ namespace Microsoft.XmlEditor
                         if (r.NodeType == XmlNodeType.Element)
                         {
                             XmlElement el = new XmlElement { Parent = parent, LocalName = r.LocalName, NamespaceURI = r.NamespaceURI, Prefix = r.Prefix };
-                            el.SchemaType = r.SchemaInfo == null ? null : r.SchemaInfo.SchemaElement;
+                            el.SchemaType = Declaration(schemas, r.SchemaInfo == null ? null : r.SchemaInfo.SchemaElement);
                             el.Name = Part(el, pos, pos + r.Name.Length);
                             int tagEnd = TagEnd(pos);
                             el.StartTag = new XmlStartTag { Parent = el, Element = el, SourceContext = Context(pos - 1, tagEnd) };
@@ -293,7 +293,7 @@ namespace Microsoft.XmlEditor
                                 int q = text.IndexOfAny(new[] { '"', '\'' }, at + r.Name.Length);
                                 int qe = text.IndexOf(text[q], q + 1);
                                 XmlAttribute a = new XmlAttribute { Parent = el, LocalName = r.LocalName, NamespaceURI = r.NamespaceURI, Prefix = r.Prefix, LiteralValue = r.Value };
-                                a.SchemaType = r.SchemaInfo == null ? null : r.SchemaInfo.SchemaAttribute;
+                                a.SchemaType = Declaration(schemas, r.SchemaInfo == null ? null : r.SchemaInfo.SchemaAttribute);
                                 a.Name = Part(a, at, at + r.Name.Length);
                                 a.Value = Part(a, q + 1, qe);
                                 a.SourceContext = Context(at, qe + 1);
@@ -330,6 +330,18 @@ namespace Microsoft.XmlEditor
                 }
             }
             return doc;
+        }
+
+        /// <summary>
+        /// The declaration itself where a schema refers to a global declaration.
+        /// </summary>
+        private static object Declaration(XmlSchemaSet schemas, XmlSchemaObject decl)
+        {
+            XmlSchemaElement el = decl as XmlSchemaElement;
+            if (el != null && !el.RefName.IsEmpty) return schemas.GlobalElements[el.RefName] ?? el;
+            XmlSchemaAttribute at = decl as XmlSchemaAttribute;
+            if (at != null && !at.RefName.IsEmpty) return schemas.GlobalAttributes[at.RefName] ?? at;
+            return decl;
         }
 
         private void Close(XmlElement el, Dictionary<XmlElement, int> starts, int end, Action<TextSpan> region)
@@ -384,7 +396,9 @@ namespace Microsoft.XmlEditor
             AuthoringSink sink = req.Sink;
             XmlDocument doc = XmlDocument.Parse(req.Text, GetSchemas(),
                 (msg, ctx, isError) => sink.AddError(req.FileName, msg, ctx.GetTextSpan(), isError ? Severity.Error : Severity.Warning),
-                span => { if (sink.HiddenRegions) sink.AddHiddenRegion(span); });
+                span => sink.AddHiddenRegion(span));
+            // a check parse gives the outlining regions of the whole document
+            if (req.Reason == ParseReason.Check) sink.ProcessHiddenRegions = true;
             return GetAuthoringScope(doc);
         }
 
@@ -399,6 +413,21 @@ namespace Microsoft.XmlEditor
         public XmlDocument GetParseTree(Source src, IVsTextView view, int line, int col, ParseReason reason)
         {
             return XmlDocument.Parse(src.GetText(), GetSchemas(), null, null);
+        }
+
+        /// <summary>
+        /// XML has no method tips, so its sources make no method tip window.
+        /// </summary>
+        public override Source CreateSource(IVsTextLines buffer)
+        {
+            return new XmlSource(this, buffer, GetColorizer(buffer));
+        }
+
+        private class XmlSource : Source
+        {
+            public XmlSource(LanguageService service, IVsTextLines buffer, Colorizer colorizer) : base(service, buffer, colorizer) { }
+
+            public override MethodData CreateMethodData() { return null; }
         }
 
         private class Scanner : IScanner
