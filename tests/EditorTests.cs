@@ -19,9 +19,9 @@ namespace Quavetia.Tests
         Document Open(string name, out Source source)
         {
             Document doc = vs.Host.Open(vs.File(name), Const.GuidQuavetiaEditorFactory);
-            source = vs.Service.GetSource(doc.Buffer);
-            Assert.NotNull(source);
-            Assert.Same(source, vs.Service.GetSource(doc.View));
+            source = vs.Service.GetSource(doc.View);
+            Source src = source;
+            vs.Pump(() => src.CompletedFirstParse);
             return doc;
         }
 
@@ -30,8 +30,6 @@ namespace Quavetia.Tests
         {
             Source source;
             Document doc = Open("b.xom", out source);
-            source.BeginParse();
-            vs.Pump(() => source.GetTaskProvider().Tasks.Count > 0);
             XomDocumentTask task = (XomDocumentTask)source.GetTaskProvider().Tasks.Cast<TaskListItem>().Single();
             Assert.Equal("No type named text is defined.", task.Text);
             Assert.Equal(4, task.Span.iStartLine);
@@ -47,6 +45,145 @@ namespace Quavetia.Tests
             Document opened = vs.Host.Documents[doc.Path];
             Assert.Equal(Const.GuidQuavetiaEditorFactory, opened.Editor);
             Assert.Equal(task.Span, opened.Selection);
+        }
+
+        /// <summary>
+        /// Parses the document for the given reason at the position of the text's first occurrence.
+        /// </summary>
+        AuthoringScope Parse(Document doc, string at, ParseReason reason, out int line, out int col)
+        {
+            string[] lines = doc.Text.Split('\n');
+            line = Array.FindIndex(lines, l => l.Contains(at));
+            col = lines[line].IndexOf(at) + 1;
+            return vs.Service.ParseSource(new ParseRequest(line, col, new TokenInfo(), doc.Text, doc.Path, reason, doc.View,
+                new AuthoringSink(reason, line, col, 100), true));
+        }
+
+        [Fact]
+        public void CompletionOffersDefinitionsAndCommitsWithQualifier()
+        {
+            Source source;
+            Document doc = Open("b.xom", out source);
+            int line, col;
+            Declarations decls = Parse(doc, "\"money", ParseReason.CompleteWord, out line, out col)
+                .GetDeclarations(doc.View, line, col, new TokenInfo(), ParseReason.CompleteWord);
+            Assert.IsType<QuavetiaDeclarations>(decls);
+            Assert.Equal(1, decls.GetCount());
+            Assert.Equal("money", decls.GetName(0));
+            Assert.Equal("An amount of money", decls.GetDescription(0));
+            TextSpan extent = new TextSpan();
+            Assert.Equal("acme.money", decls.OnCommit(doc.View, "acme.mo", '\0', 0, ref extent));
+
+            // the name attribute refers to nothing, so the XML editor's own (none) stand
+            Assert.Null(Parse(doc, "\"amount", ParseReason.CompleteWord, out line, out col)
+                .GetDeclarations(doc.View, line, col, new TokenInfo(), ParseReason.CompleteWord));
+        }
+
+        [Fact]
+        public void QuickInfoGivesTheDefinitionsDescription()
+        {
+            Source source;
+            Document doc = Open("b.xom", out source);
+            int line, col;
+            TextSpan span;
+            Assert.Equal("An amount of money", Parse(doc, "\"money", ParseReason.QuickInfo, out line, out col).GetDataTipText(line, col, out span));
+            Assert.Equal(new TextSpan { iStartLine = line, iStartIndex = col, iEndLine = line, iEndIndex = col + 5 }, span);
+            Assert.Null(Parse(doc, "\"text", ParseReason.QuickInfo, out line, out col).GetDataTipText(line, col, out span));
+        }
+
+        [Fact]
+        public void GoToDefinitionLandsOnTheDefinitionInTheOtherFile()
+        {
+            Source source;
+            Document doc = Open("b.xom", out source);
+            int line, col;
+            TextSpan span;
+            Assert.Null(Parse(doc, "\"money", ParseReason.Goto, out line, out col)
+                .Goto(Microsoft.VisualStudio.VSConstants.VSStd97CmdID.GotoDefn, doc.View, line, col, out span));
+            Document target = vs.Host.Documents[vs.File("a.xom")];
+            Assert.Equal(Const.GuidQuavetiaEditorFactory, target.Editor);
+            Assert.Equal(new TextSpan { iStartLine = 2, iStartIndex = 3, iEndLine = 2, iEndIndex = 3 }, target.Selection);
+        }
+
+        [Fact]
+        public void CollapseToDefinitionsCollapsesTheAnnotatedElements()
+        {
+            Source source;
+            Document doc = Open("b.xom", out source);
+            Document.HiddenRegion obj = doc.Regions.Single(r => r.Region.tsHiddenText.iStartLine == 3);
+            obj.SetState((uint)HIDDEN_REGION_STATE.hrsExpanded, 0);
+            vs.Service.CollapseToDefinitions(doc.Buffer, null);
+            vs.Pump(() => obj.Region.dwState == (uint)HIDDEN_REGION_STATE.hrsDefault);
+            Assert.True(obj.Region.dwState == (uint)HIDDEN_REGION_STATE.hrsDefault, vs.Host.Output.ToString());
+            Assert.Equal((uint)HIDDEN_REGION_STATE.hrsExpanded, doc.Regions.Single(r => r.Region.tsHiddenText.iStartLine == 2).Region.dwState);
+        }
+
+        [Fact]
+        public void TypingADotStartsMemberCompletionAndCompletionSuppressesSmartIndent()
+        {
+            Source source;
+            Document doc = Open("b.xom", out source);
+            doc.Text = doc.Text.Replace("type=\"text\"", "type=\"acme\"");
+            string[] lines = doc.Text.Split('\n');
+            doc.SetSelection(4, lines[4].IndexOf("acme") + 4, 4, lines[4].IndexOf("acme") + 4);
+
+            QuavetiaViewFilter filter = (QuavetiaViewFilter)doc.CommandFilter;
+            Guid cmdSet = Microsoft.VisualStudio.VSConstants.VSStd2K;
+            IntPtr dot = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(32);
+            System.Runtime.InteropServices.Marshal.GetNativeVariantForObject((ushort)'.', dot);
+            ((Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget)filter).Exec(ref cmdSet, (uint)Microsoft.VisualStudio.VSConstants.VSStd2KCmdID.TYPECHAR, 0, dot, IntPtr.Zero);
+            vs.Pump(() => doc.Completion != null);
+            Assert.Equal(1, doc.Completion.GetCount());
+
+            // a completion suppresses smart indent until the next command is done
+            System.Reflection.FieldInfo suppressed = typeof(QuavetiaViewFilter).GetField("disableSmartIndent", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            source.CompletionSet.Declarations.OnAutoComplete(doc.View, "money", '\0', 0);
+            Assert.True((bool)suppressed.GetValue(filter));
+            Assert.False(filter.HandleSmartIndent());
+            ((Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget)filter).Exec(ref cmdSet, (uint)Microsoft.VisualStudio.VSConstants.VSStd2KCmdID.TYPECHAR, 0, dot, IntPtr.Zero);
+            Assert.False((bool)suppressed.GetValue(filter));
+        }
+
+        static TextSpan Span(int line, int start, int end) { return new TextSpan { iStartLine = line, iStartIndex = start, iEndLine = line, iEndIndex = end }; }
+
+        [Fact]
+        public void OutliningSinkPlacesErrorsOnTheNamedPart()
+        {
+            string text = "<module>\n  <field name=\"amount\" type=\"money\"/>\n</module>";
+            OutliningSink sink = new OutliningSink(vs.Service, new AuthoringSink(ParseReason.Check, 0, 0, 100), null, 100);
+            sink.ProcessOutlineRegions(Microsoft.XmlEditor.XmlDocument.Parse(text, null, null, null), false);
+            System.Xml.XPath.XPathNavigator nav = new System.Xml.XPath.XPathDocument(new System.IO.StringReader(text)).CreateNavigator();
+            System.Xml.XPath.XPathNavigator field = nav.SelectSingleNode("//field"), type = nav.SelectSingleNode("//@type");
+            sink.AddError(field, "element name", ErrorSeverity.Error, ErrorPart.Name);
+            sink.AddError(field, "element", ErrorSeverity.Warning, ErrorPart.Value);
+            sink.AddError(type, "attribute value", ErrorSeverity.Error, ErrorPart.Value);
+            sink.AddError(type, "attribute", ErrorSeverity.Error, ErrorPart.All);
+
+            var errors = ((System.Collections.ArrayList)typeof(AuthoringSink).GetField("errors", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(sink))
+                .Cast<object>().Select(e => (TextSpan)e.GetType().GetField("context", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance).GetValue(e)).ToList();
+            Assert.Equal(new[] { Span(1, 3, 8), Span(1, 2, 37), Span(1, 29, 34), Span(1, 23, 35) }, errors);
+        }
+
+        [Fact]
+        public void BestMatchFollowsTheSortedNamesAfterTheLastDot()
+        {
+            QuavetiaDeclarations decls = new QuavetiaDeclarations(vs.Service);
+            var nav = new System.Xml.XPath.XPathDocument(new System.IO.StringReader("<d><m name='beta'/><m name='alpine'/><m name='Alpha'/></d>")).CreateNavigator();
+            decls.AddMembers(nav.Select("//m"));
+            int index;
+            bool unique;
+            decls.GetBestMatch("al", out index, out unique);
+            Assert.Equal(0, index);
+            Assert.False(unique);
+            decls.GetBestMatch("ALPI", out index, out unique);
+            Assert.Equal(1, index);
+            Assert.True(unique);
+            decls.GetBestMatch("acme.be", out index, out unique);
+            Assert.Equal("beta", decls.GetName(index));
+            Assert.True(unique);
+            decls.GetBestMatch("zz", out index, out unique);
+            Assert.Equal(-1, index);
+            Assert.False(unique);
         }
     }
 }

@@ -145,6 +145,8 @@ namespace VisualStudio.StandIn
         public IVsCodeWindow CodeWindow;
         public Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget CommandFilter;
         public IVsHiddenTextSession HiddenTextSession;
+        /// <summary>The completion list shown in the view, if any.</summary>
+        public IVsCompletionSet Completion;
         public List<HiddenRegion> Regions = new List<HiddenRegion>();
 
         public Document(string path, string text, Guid editor, IVsHierarchy hierarchy)
@@ -237,6 +239,12 @@ namespace VisualStudio.StandIn
 
         public int EnsureSpanVisible(TextSpan span) { return 0; }
 
+        public int UpdateCompletionStatus(IVsCompletionSet completion, uint flags)
+        {
+            Completion = completion;
+            return 0;
+        }
+
         public int GetCaretPos(out int line, out int column)
         {
             line = CaretLine;
@@ -261,6 +269,8 @@ namespace VisualStudio.StandIn
 
         public int GetSecondaryView(out IVsTextView view) { view = null; return VSConstants.E_FAIL; }
 
+        public int GetLastActiveView(out IVsTextView view) { view = View; return 0; }
+
         public int QueryService(ref Guid service, ref Guid riid, out IntPtr obj)
         {
             obj = service == typeof(SVsWindowFrame).GUID ? Marshal.GetIUnknownForObject(Frame) : IntPtr.Zero;
@@ -270,7 +280,21 @@ namespace VisualStudio.StandIn
         public int AddCommandFilter(Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget filter, out Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget next)
         {
             CommandFilter = filter;
-            next = ComProxy.Create<Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget>(new object());
+            next = ComProxy.Create<Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget>(this);
+            return 0;
+        }
+
+        /// <summary>
+        /// The editor's own commands: a typed character goes in at the caret.
+        /// </summary>
+        public int Exec(ref Guid group, uint command, uint options, IntPtr input, IntPtr output)
+        {
+            if (group != VSConstants.VSStd2K || command != (uint)VSConstants.VSStd2KCmdID.TYPECHAR)
+                return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
+            char c = (char)(ushort)Marshal.GetObjectForNativeVariant(input);
+            int offset = Offset(CaretLine, CaretColumn);
+            Text = Text.Insert(offset, c.ToString());
+            SetSelection(CaretLine, CaretColumn + 1, CaretLine, CaretColumn + 1);
             return 0;
         }
 

@@ -32,6 +32,13 @@ namespace VisualStudio.StandIn
 
         public VsHost()
         {
+            // the thread that makes the host is Visual Studio's UI thread, as the shell tells the SDK
+            typeof(Microsoft.VisualStudio.Shell.ThreadHelper).GetMethod("SetUIThread",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+            GC.KeepAlive(MainWindow.Handle);
+            // and this host is the SDK's global service provider
+            typeof(Microsoft.VisualStudio.Shell.ServiceProvider).GetField("globalProvider",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, new Microsoft.VisualStudio.Shell.ServiceProvider(this));
             Services[typeof(EnvDTE.DTE).GUID] = ComProxy.Create<EnvDTE.DTE>(new Dte(this), typeof(EnvDTE._DTE));
             Add<IVsRegisterEditors>(typeof(SVsRegisterEditors), this);
             Add<IVsOutputWindow>(typeof(SVsOutputWindow), this);
@@ -40,6 +47,7 @@ namespace VisualStudio.StandIn
             Services[typeof(SVsRunningDocumentTable).GUID] = ComProxy.Create<IVsRunningDocumentTable>(this, typeof(IVsRunningDocumentTable4));
             Add<IVsObjectManager2>(typeof(SVsObjectManager), this);
             Add<IVsUIShellOpenDocument>(typeof(SVsUIShellOpenDocument), this);
+            Add<Microsoft.Internal.VisualStudio.Shell.Interop.IVsInvokerPrivate>(typeof(Microsoft.Internal.VisualStudio.Shell.Interop.SVsUIThreadInvokerPrivate), this);
             Add<IVsTaskList>(typeof(SVsErrorList), this);
             Add<IVsTaskList>(typeof(SVsTaskList), this);
             Services[typeof(Microsoft.VisualStudio.TextManager.Interop.SVsTextManager).GUID] = ComProxy.CreateForAny<Microsoft.VisualStudio.TextManager.Interop.IVsTextManager>(this);
@@ -215,6 +223,12 @@ namespace VisualStudio.StandIn
             return doc == null ? VSConstants.E_FAIL : 0;
         }
 
+        // the UI thread's invoker: runs the call on the UI thread, which takes it in its idle time
+        public int Invoke(Microsoft.Internal.VisualStudio.Shell.Interop.IVsInvokablePrivate invokable)
+        {
+            return (int)MainWindow.Invoke(new Func<int>(invokable.Invoke));
+        }
+
         // IVsTaskList of the error list, whose providers' tasks are read by the providers' owners here
         public int RegisterTaskProvider(IVsTaskProvider provider, out uint cookie)
         {
@@ -225,6 +239,20 @@ namespace VisualStudio.StandIn
         public int RefreshTasks(uint cookie) { return 0; }
 
         public int UnregisterTaskProvider(uint cookie) { return 0; }
+
+        // IVsTextManager2: the user's text editor options, at Visual Studio's defaults
+        public int GetUserPreferences2(Microsoft.VisualStudio.TextManager.Interop.VIEWPREFERENCES2[] view, Microsoft.VisualStudio.TextManager.Interop.FRAMEPREFERENCES2[] frame,
+            Microsoft.VisualStudio.TextManager.Interop.LANGPREFERENCES2[] language, Microsoft.VisualStudio.TextManager.Interop.FONTCOLORPREFERENCES2[] colors)
+        {
+            if (language != null && language.Length > 0)
+            {
+                language[0].fAutoListMembers = 1;
+                language[0].fAutoListParams = 1;
+                language[0].IndentStyle = Microsoft.VisualStudio.TextManager.Interop.vsIndentStyle.vsIndentStyleSmart;
+                language[0].uTabSize = language[0].uIndentSize = 4;
+            }
+            return 0;
+        }
 
         // connection points of the text manager's events, which are not raised here
         public void FindConnectionPoint(ref Guid events, out Microsoft.VisualStudio.OLE.Interop.IConnectionPoint point)

@@ -416,6 +416,18 @@ namespace Microsoft.XmlEditor
         }
 
         /// <summary>
+        /// A document is parsed in the first idle time after it is opened; later parses follow
+        /// its changes.
+        /// </summary>
+        public override void OnIdle(bool periodic)
+        {
+            base.OnIdle(periodic);
+            Source src = LastActiveTextView == null ? null : GetSource(LastActiveTextView);
+            if (periodic && src != null && !src.CompletedFirstParse && !IsParsing)
+                src.BeginParse();
+        }
+
+        /// <summary>
         /// XML has no method tips, so its sources make no method tip window.
         /// </summary>
         public override Source CreateSource(IVsTextLines buffer)
