@@ -27,6 +27,8 @@ namespace VisualStudio.StandIn
         public VsSolution Solution = new VsSolution();
         public Dictionary<string, Document> Documents = new Dictionary<string, Document>();
         public Dictionary<uint, IVsSimpleLibrary2> Libraries = new Dictionary<uint, IVsSimpleLibrary2>();
+        /// <summary>The symbols that the last object search found (the Find Symbol Results window).</summary>
+        public List<string> FoundSymbols = new List<string>();
         /// <summary>The language service of the documents opened with another editor than the XML one.</summary>
         public Microsoft.VisualStudio.TextManager.Interop.IVsLanguageInfo Language;
 
@@ -46,6 +48,7 @@ namespace VisualStudio.StandIn
             Add<IVsSolution>(typeof(SVsSolution), Solution);
             Services[typeof(SVsRunningDocumentTable).GUID] = ComProxy.Create<IVsRunningDocumentTable>(this, typeof(IVsRunningDocumentTable4));
             Add<IVsObjectManager2>(typeof(SVsObjectManager), this);
+            Add<IVsFindSymbol>(typeof(SVsObjectSearch), this);
             Add<IVsUIShellOpenDocument>(typeof(SVsUIShellOpenDocument), this);
             Add<Microsoft.Internal.VisualStudio.Shell.Interop.IVsInvokerPrivate>(typeof(Microsoft.Internal.VisualStudio.Shell.Interop.SVsUIThreadInvokerPrivate), this);
             Add<IVsTaskList>(typeof(SVsErrorList), this);
@@ -212,6 +215,29 @@ namespace VisualStudio.StandIn
         public int CreateInstance(Guid clsid, object outer, ref Guid riid, uint flags, out IntPtr obj)
         {
             obj = IntPtr.Zero;
+            return 0;
+        }
+
+        // IVsFindSymbol: asks the library of the given scope for the list of what it finds
+        public int DoSearch(ref Guid scope, VSOBSEARCHCRITERIA2[] criteria)
+        {
+            FoundSymbols.Clear();
+            foreach (IVsSimpleLibrary2 library in Libraries.Values)
+            {
+                Guid guid;
+                IVsSimpleObjectList2 list;
+                uint count;
+                if (library.GetGuid(out guid) != 0 || guid != scope
+                    || library.GetList2((uint)_LIB_LISTTYPE.LLT_REFERENCES, (uint)_LIB_LISTFLAGS.LLF_USESEARCHFILTER, criteria, out list) != 0
+                    || list == null || list.GetItemCount(out count) != 0)
+                    continue;
+                for (uint i = 0; i < count; i++)
+                {
+                    string text;
+                    list.GetTextWithOwnership(i, VSTREETEXTOPTIONS.TTO_DEFAULT, out text);
+                    FoundSymbols.Add(text);
+                }
+            }
             return 0;
         }
 
