@@ -70,8 +70,6 @@ namespace Saxon.Api
 
     public interface IXmlLocation
     {
-        Uri BaseUri { get; }
-        int LineNumber { get; }
     }
 
     public interface IMessageListener

@@ -204,15 +204,11 @@ namespace VisualStudio.StandIn
             return 0;
         }
 
-        public int GetSize(out int size) { size = Text.Length; return 0; }
-
         public int GetData(ref Guid key, out object value)
         {
             value = key == typeof(IVsUserData).GUID || key == new Guid("978a8e17-4df8-432a-9623-d530a26452bc") ? Path : null;
             return value == null ? VSConstants.E_FAIL : 0;
         }
-
-        public int GetLanguageServiceID(out Guid id) { id = Guid.Empty; return 0; }
 
         // text view
         public int GetBuffer(out IVsTextLines buffer) { buffer = Buffer; return 0; }
@@ -320,10 +316,7 @@ namespace VisualStudio.StandIn
             public HiddenRegion() { Proxy = ComProxy.Create<IVsHiddenRegion>(this); }
             public int GetSpan(TextSpan[] span) { span[0] = Region.tsHiddenText; return 0; }
             public int SetState(uint state, uint flags) { Region.dwState = state; return 0; }
-            public int GetState(out uint state) { state = Region.dwState; return 0; }
             public int Invalidate(uint flags) { Invalid = true; return 0; }
-            public int GetBanner(out string banner) { banner = Region.pszBanner; return 0; }
-            public int GetClientData(out IntPtr data) { data = Region.dwClient; return 0; }
         }
 
         private class RegionEnumerator
@@ -338,7 +331,6 @@ namespace VisualStudio.StandIn
                 while (fetched < count && next < regions.Count) result[fetched++] = regions[next++].Proxy;
                 return fetched == count ? 0 : 1;
             }
-            public int Reset() { next = 0; return 0; }
         }
 
         // line markers of the buffer (such as those of the error list's tasks)
@@ -369,8 +361,6 @@ namespace VisualStudio.StandIn
         }
 
         public void Advise(object sink, out uint cookie) { cookie = 1; }
-
-        public void Unadvise(uint cookie) { }
 
         public int CloseFrame(uint options)
         {

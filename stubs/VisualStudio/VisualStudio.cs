@@ -54,7 +54,7 @@ namespace VisualStudio.StandIn
             Add<IVsTaskList>(typeof(SVsErrorList), this);
             Add<IVsTaskList>(typeof(SVsTaskList), this);
             Services[typeof(Microsoft.VisualStudio.TextManager.Interop.SVsTextManager).GUID] = ComProxy.CreateForAny<Microsoft.VisualStudio.TextManager.Interop.IVsTextManager>(this);
-            Services[typeof(SLocalRegistry).GUID] = ComProxy.Create<ILocalRegistry>(this, typeof(ILocalRegistry2), typeof(ILocalRegistry3), typeof(ILocalRegistry4));
+            Add<ILocalRegistry4>(typeof(SLocalRegistry), this);
             Add<Microsoft.XmlEditor.IXmlLanguage>(typeof(Microsoft.XmlEditor.IXmlLanguage), new Microsoft.XmlEditor.XmlLanguageService());
         }
 
@@ -91,12 +91,6 @@ namespace VisualStudio.StandIn
         public int GetPane(ref Guid pane, out IVsOutputWindowPane outputPane)
         {
             outputPane = ComProxy.Create<IVsOutputWindowPane>(this);
-            return 0;
-        }
-
-        // IVsActivityLog
-        public int LogEntry(uint type, string source, string description)
-        {
             return 0;
         }
 
@@ -211,13 +205,6 @@ namespace VisualStudio.StandIn
             return 0;
         }
 
-        // ILocalRegistry: Visual Studio's own objects (such as the method tip window) are not made here
-        public int CreateInstance(Guid clsid, object outer, ref Guid riid, uint flags, out IntPtr obj)
-        {
-            obj = IntPtr.Zero;
-            return 0;
-        }
-
         // IVsFindSymbol: asks the library of the given scope for the list of what it finds
         public int DoSearch(ref Guid scope, VSOBSEARCHCRITERIA2[] criteria)
         {
@@ -264,8 +251,6 @@ namespace VisualStudio.StandIn
 
         public int RefreshTasks(uint cookie) { return 0; }
 
-        public int UnregisterTaskProvider(uint cookie) { return 0; }
-
         // IVsTextManager2: the user's text editor options, at Visual Studio's defaults
         public int GetUserPreferences2(Microsoft.VisualStudio.TextManager.Interop.VIEWPREFERENCES2[] view, Microsoft.VisualStudio.TextManager.Interop.FRAMEPREFERENCES2[] frame,
             Microsoft.VisualStudio.TextManager.Interop.LANGPREFERENCES2[] language, Microsoft.VisualStudio.TextManager.Interop.FONTCOLORPREFERENCES2[] colors)
@@ -287,8 +272,6 @@ namespace VisualStudio.StandIn
         }
 
         public void Advise(object sink, out uint cookie) { cookie = 1; }
-
-        public void Unadvise(uint cookie) { }
 
         // IVsObjectManager2
         public int RegisterSimpleLibrary(IVsSimpleLibrary2 library, out uint cookie)

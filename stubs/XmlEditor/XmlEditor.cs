@@ -35,19 +35,14 @@ namespace Microsoft.XmlEditor
         }
 
         /// <summary>
-        /// Gets the XML pane of the output window, creating it on first use.
+        /// Gets the XML pane of the output window.
         /// </summary>
         public IVsOutputWindowPane GetOutputWindow()
         {
             IVsOutputWindow window = GetService(typeof(SVsOutputWindow)) as IVsOutputWindow;
-            if (window == null) return null;
             Guid guid = OutputPaneGuid;
-            IVsOutputWindowPane pane;
-            if (window.GetPane(ref guid, out pane) != 0 || pane == null)
-            {
-                window.CreatePane(ref guid, "XML", 1, 1);
-                window.GetPane(ref guid, out pane);
-            }
+            IVsOutputWindowPane pane = null;
+            if (window != null) window.GetPane(ref guid, out pane);
             return pane;
         }
     }
