@@ -294,11 +294,12 @@ namespace VisualStudio.StandIn
             return 0;
         }
 
-        // hidden text session: the outlining regions
+        // hidden text session: the outlining regions; FHR_BY_CLIENT_DATA enumerates those of one client
         public int EnumHiddenRegions(uint flags, IntPtr cookie, TextSpan[] span, out IVsEnumHiddenRegions regions)
         {
             Regions.RemoveAll(r => r.Invalid);
-            regions = ComProxy.Create<IVsEnumHiddenRegions>(new RegionEnumerator(Regions.ToList()));
+            bool byClient = (flags & (uint)FIND_HIDDEN_REGION_FLAGS.FHR_BY_CLIENT_DATA) != 0;
+            regions = ComProxy.Create<IVsEnumHiddenRegions>(new RegionEnumerator(Regions.Where(r => !byClient || r.Region.dwClient == cookie).ToList()));
             return 0;
         }
 

@@ -417,9 +417,12 @@ namespace Microsoft.XmlEditor
         public override void OnIdle(bool periodic)
         {
             base.OnIdle(periodic);
-            Source src = LastActiveTextView == null ? null : GetSource(LastActiveTextView);
-            if (periodic && src != null && !src.CompletedFirstParse && !IsParsing)
+            XmlSource src = LastActiveTextView == null ? null : GetSource(LastActiveTextView) as XmlSource;
+            if (periodic && src != null && !src.FirstParseBegun && !IsParsing)
+            {
+                src.FirstParseBegun = true;
                 src.BeginParse();
+            }
         }
 
         /// <summary>
@@ -435,6 +438,8 @@ namespace Microsoft.XmlEditor
             public XmlSource(LanguageService service, IVsTextLines buffer, Colorizer colorizer) : base(service, buffer, colorizer) { }
 
             public override MethodData CreateMethodData() { return null; }
+
+            public bool FirstParseBegun;
         }
 
         private class Scanner : IScanner
