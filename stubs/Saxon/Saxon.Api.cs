@@ -178,6 +178,7 @@ namespace Saxon.Api
                 new XslCompiledTransform().Load(uri.AbsoluteUri, settings, XmlResolver);
 
                 XmlDocument doc = new XmlDocument();
+                doc.PreserveWhitespace = true;
                 doc.XmlResolver = XmlResolver;
                 doc.Load(uri.AbsoluteUri);
                 Rewrite(doc);

@@ -4,7 +4,7 @@
   <xsl:template match="/">
     <xsl:for-each select="//m:object">
       <xsl:message>Writing <xsl:value-of select="@name"/></xsl:message>
-      <xsl:result-document href="{$OutputDir}/{@name}.txt">object <xsl:value-of select="@name"/></xsl:result-document>
+      <xsl:result-document href="{$OutputDir}/{@name}.txt"><xsl:value-of select="local-name()"/><xsl:text> </xsl:text><xsl:value-of select="@name"/></xsl:result-document>
     </xsl:for-each>
   </xsl:template>
 </xsl:stylesheet>
