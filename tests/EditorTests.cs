@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Microsoft.VisualStudio.Package;
 using Microsoft.VisualStudio.Shell;
@@ -84,8 +85,10 @@ namespace Quavetia.Tests
         {
             Source source;
             Document doc = Open("b.xom", out source);
+            Open("a.xom", out source);
             int line, col;
             TextSpan span;
+            // after the other document's parse, the answer still comes from this document's own parse
             Assert.Equal("An amount of money", Parse(doc, "\"money", ParseReason.QuickInfo, out line, out col).GetDataTipText(line, col, out span));
             Assert.Equal(new TextSpan { iStartLine = line, iStartIndex = col, iEndLine = line, iEndIndex = col + 5 }, span);
             Assert.Null(Parse(doc, "\"text", ParseReason.QuickInfo, out line, out col).GetDataTipText(line, col, out span));
@@ -116,6 +119,27 @@ namespace Quavetia.Tests
             vs.Pump(() => obj.Region.dwState == (uint)HIDDEN_REGION_STATE.hrsDefault);
             Assert.True(obj.Region.dwState == (uint)HIDDEN_REGION_STATE.hrsDefault, vs.Host.Output.ToString());
             Assert.Equal((uint)HIDDEN_REGION_STATE.hrsExpanded, doc.Regions.Single(r => r.Region.tsHiddenText.iStartLine == 2).Region.dwState);
+        }
+
+        [Fact]
+        public void AProjectRegisteredAfterTheSolutionClosedHasItsOwnSchemas()
+        {
+            Source source;
+            Open("b.xom", out source);
+            vs.Host.Solution.Close();
+
+            // the other project's schema also collapses the module, and is older than the first set
+            string folder = Path.Combine(vs.Folder, "other"), schema = Path.Combine(folder, "other.xsd");
+            Directory.CreateDirectory(folder);
+            File.Copy(vs.File("b.xom"), Path.Combine(folder, "b.xom"));
+            File.WriteAllText(schema, File.ReadAllText(vs.File("model.xsd"))
+                .Replace("<xs:element name=\"module\">", "<xs:element name=\"module\"><xs:annotation><xs:appinfo><q:outline-definition collapse=\"true\"/></xs:appinfo></xs:annotation>"));
+            File.SetLastWriteTime(schema, DateTime.Now.AddDays(-1));
+            VsProject project = vs.Host.AddProject("Other", folder);
+            vs.Service.RegisterProject(project.Hierarchy, project.Guid, Path.Combine(folder, "*.xsd"));
+
+            Document doc = Open("other/b.xom", out source);
+            Assert.Equal((uint)HIDDEN_REGION_STATE.hrsDefault, doc.Regions.Single(r => r.Region.tsHiddenText.iStartLine == 2).Region.dwState);
         }
 
         [Fact]

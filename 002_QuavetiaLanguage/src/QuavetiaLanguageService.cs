@@ -359,12 +359,13 @@ namespace Quavetia.Language
     /// </summary>
     public override Microsoft.VisualStudio.Package.AuthoringScope GetAuthoringScope(XmlDocument doc)
     {
+      // The parsed document is kept in currDoc, for the scope of this parse and for validation
+      // later in ParseSource.
+      currDoc = doc;
       // first update the regions if sink was set
       if (currSink != null) {
         try {
-          // The parsed document is kept in currDoc as well, for the scope and for validation later
-          // in ParseSource.
-          this.currSink.ProcessOutlineRegions(currDoc = doc, collapseToDefs);
+          this.currSink.ProcessOutlineRegions(doc, collapseToDefs);
         } catch (Exception e) {
           OutputString(e.ToString());
         }
@@ -452,7 +453,11 @@ namespace Quavetia.Language
     }
 
     public void RegisterProject(IVsHierarchy project, Guid projGuid, String schemasPath) {
-      this.schemaPaths = FileFinder.Search(schemasPath);
+      string[] paths = FileFinder.Search(schemasPath);
+      // Other schema files than those of the current set make it be built again on its next use.
+      if (!((IStructuralEquatable)paths).Equals(schemaPaths, StructuralComparisons.StructuralEqualityComparer))
+        schemaSet = null;
+      this.schemaPaths = paths;
       if (!projectModels.ContainsKey(projGuid))
         new ProjectModelManager(this, project, projGuid);
     }
