@@ -60,14 +60,33 @@ namespace Quavetia.Tests
                 new AuthoringSink(reason, line, col, 100), true));
         }
 
+        /// <summary>
+        /// Sends a command of the editor's command set to the view, as Visual Studio does.
+        /// </summary>
+        static void Exec(Document doc, Microsoft.VisualStudio.VSConstants.VSStd2KCmdID command, char c = '\0')
+        {
+            Guid cmdSet = Microsoft.VisualStudio.VSConstants.VSStd2K;
+            IntPtr input = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(32);
+            System.Runtime.InteropServices.Marshal.GetNativeVariantForObject((ushort)c, input);
+            ((Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget)doc.CommandFilter).Exec(ref cmdSet, (uint)command, 0, input, IntPtr.Zero);
+        }
+
+        void CaretAfter(Document doc, string text)
+        {
+            string[] lines = doc.Text.Split('\n');
+            int line = Array.FindIndex(lines, l => l.Contains(text));
+            doc.SetSelection(line, lines[line].IndexOf(text) + text.Length, line, lines[line].IndexOf(text) + text.Length);
+        }
+
         [Fact]
         public void CompletionOffersDefinitionsAndCommitsWithQualifier()
         {
             Source source;
             Document doc = Open("b.xom", out source);
-            int line, col;
-            Declarations decls = Parse(doc, "\"money", ParseReason.CompleteWord, out line, out col)
-                .GetDeclarations(doc.View, line, col, new TokenInfo(), ParseReason.CompleteWord);
+            CaretAfter(doc, "\"mo");
+            Exec(doc, Microsoft.VisualStudio.VSConstants.VSStd2KCmdID.COMPLETEWORD);
+            vs.Pump(() => doc.Completion != null);
+            Declarations decls = source.CompletionSet.Declarations;
             Assert.IsType<QuavetiaDeclarations>(decls);
             Assert.Equal(1, decls.GetCount());
             Assert.Equal("money", decls.GetName(0));
@@ -76,6 +95,7 @@ namespace Quavetia.Tests
             Assert.Equal("acme.money", decls.OnCommit(doc.View, "acme.mo", '\0', 0, ref extent));
 
             // the name attribute refers to nothing, so the XML editor's own (none) stand
+            int line, col;
             Assert.Null(Parse(doc, "\"amount", ParseReason.CompleteWord, out line, out col)
                 .GetDeclarations(doc.View, line, col, new TokenInfo(), ParseReason.CompleteWord));
         }
@@ -148,14 +168,9 @@ namespace Quavetia.Tests
             Source source;
             Document doc = Open("b.xom", out source);
             doc.Text = doc.Text.Replace("type=\"text\"", "type=\"acme\"");
-            string[] lines = doc.Text.Split('\n');
-            doc.SetSelection(4, lines[4].IndexOf("acme") + 4, 4, lines[4].IndexOf("acme") + 4);
-
+            CaretAfter(doc, "\"acme");
             QuavetiaViewFilter filter = (QuavetiaViewFilter)doc.CommandFilter;
-            Guid cmdSet = Microsoft.VisualStudio.VSConstants.VSStd2K;
-            IntPtr dot = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(32);
-            System.Runtime.InteropServices.Marshal.GetNativeVariantForObject((ushort)'.', dot);
-            ((Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget)filter).Exec(ref cmdSet, (uint)Microsoft.VisualStudio.VSConstants.VSStd2KCmdID.TYPECHAR, 0, dot, IntPtr.Zero);
+            Exec(doc, Microsoft.VisualStudio.VSConstants.VSStd2KCmdID.TYPECHAR, '.');
             vs.Pump(() => doc.Completion != null);
             Assert.Equal(1, doc.Completion.GetCount());
 
@@ -164,7 +179,7 @@ namespace Quavetia.Tests
             source.CompletionSet.Declarations.OnAutoComplete(doc.View, "money", '\0', 0);
             Assert.True((bool)suppressed.GetValue(filter));
             Assert.False(filter.HandleSmartIndent());
-            ((Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget)filter).Exec(ref cmdSet, (uint)Microsoft.VisualStudio.VSConstants.VSStd2KCmdID.TYPECHAR, 0, dot, IntPtr.Zero);
+            Exec(doc, Microsoft.VisualStudio.VSConstants.VSStd2KCmdID.TYPECHAR, '.');
             Assert.False((bool)suppressed.GetValue(filter));
         }
 

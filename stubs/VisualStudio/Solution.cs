@@ -210,6 +210,9 @@ namespace VisualStudio.StandIn
             return value == null ? VSConstants.E_FAIL : 0;
         }
 
+        // colour state: every line starts in the scanner's first state
+        public int GetColorStateAtStartOfLine(int line, out int state) { state = 0; return 0; }
+
         // text view
         public int GetBuffer(out IVsTextLines buffer) { buffer = Buffer; return 0; }
 
