@@ -41,6 +41,13 @@ namespace Quavetia.Tests
             Assert.Equal((uint)HIDDEN_REGION_STATE.hrsDefault, obj.Region.dwState);
             Assert.Equal((uint)HIDDEN_REGION_STATE.hrsExpanded, doc.Regions.Single(r => r.Region.tsHiddenText.iStartLine == 2).Region.dwState);
 
+            // a character typed into a reference makes a new error, which the next idle parse reports
+            CaretAfter(doc, "\"money");
+            Exec(doc, Microsoft.VisualStudio.VSConstants.VSStd2KCmdID.TYPECHAR, 's');
+            vs.Pump(() => source.GetTaskProvider().Tasks.Count == 2);
+            Assert.Contains("No type named moneys is defined.", source.GetTaskProvider().Tasks.Cast<TaskListItem>().Select(t => t.Text));
+            task = source.GetTaskProvider().Tasks.Cast<XomDocumentTask>().Single(t => t.Text.Contains("text"));
+
             vs.Host.Documents.Clear();
             ((Microsoft.VisualStudio.Shell.Interop.IVsTaskItem)task).NavigateTo();
             Document opened = vs.Host.Documents[doc.Path];

@@ -83,6 +83,8 @@ namespace Quavetia.Tests
             Assert.Contains("<field name=\"amount\" type=\"cash\"/>", other.Text);
             Assert.Contains("type=\"text\"", other.Text);
             Assert.True(other.Closed);
+            // the file that was not open keeps the change on disk
+            Assert.Contains("<field name=\"amount\" type=\"cash\"/>", System.IO.File.ReadAllText(vs.File("b.xom")));
             Assert.False(doc.Closed);
         }
 

@@ -148,6 +148,10 @@ namespace VisualStudio.StandIn
         /// <summary>The completion list shown in the view, if any.</summary>
         public IVsCompletionSet Completion;
         public List<HiddenRegion> Regions = new List<HiddenRegion>();
+        /// <summary>Whether the text was changed since the document was opened.</summary>
+        private bool dirty;
+        /// <summary>The sinks advised to the buffer's events.</summary>
+        private List<object> sinks = new List<object>();
 
         public Document(string path, string text, Guid editor, IVsHierarchy hierarchy)
         {
@@ -223,9 +227,23 @@ namespace VisualStudio.StandIn
 
         public int ReplaceTextOnLine(int line, int start, int length, string text, int newLength)
         {
-            int offset = Offset(line, start);
-            Text = Text.Substring(0, offset) + text.Substring(0, newLength) + Text.Substring(offset + length);
+            Change(line, start, length, text.Substring(0, newLength));
             return 0;
+        }
+
+        /// <summary>
+        /// Replaces text of the buffer, which makes it dirty, and tells the buffer's line events.
+        /// </summary>
+        private void Change(int line, int start, int length, string text)
+        {
+            int offset = Offset(line, start);
+            TextLineChange[] change = { new TextLineChange { iStartLine = line, iStartIndex = start } };
+            GetLineIndexOfPosition(offset + length, out change[0].iOldEndLine, out change[0].iOldEndIndex);
+            Text = Text.Substring(0, offset) + text + Text.Substring(offset + length);
+            GetLineIndexOfPosition(offset + text.Length, out change[0].iNewEndLine, out change[0].iNewEndIndex);
+            dirty = true;
+            foreach (IVsTextLinesEvents sink in sinks.OfType<IVsTextLinesEvents>().ToList())
+                sink.OnChangeLineText(change, 0);
         }
 
         public int SetSelection(int anchorLine, int anchorCol, int endLine, int endCol)
@@ -291,8 +309,7 @@ namespace VisualStudio.StandIn
             if (group != VSConstants.VSStd2K || command != (uint)VSConstants.VSStd2KCmdID.TYPECHAR)
                 return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
             char c = (char)(ushort)Marshal.GetObjectForNativeVariant(input);
-            int offset = Offset(CaretLine, CaretColumn);
-            Text = Text.Insert(offset, c.ToString());
+            Change(CaretLine, CaretColumn, 0, c.ToString());
             SetSelection(CaretLine, CaretColumn + 1, CaretLine, CaretColumn + 1);
             return 0;
         }
@@ -358,16 +375,25 @@ namespace VisualStudio.StandIn
             public int UnadviseClient() { return 0; }
         }
 
-        // connection points of the buffer's events, which are not raised here
+        // connection points of the buffer's events, which keep the sinks advised to them
         public void FindConnectionPoint(ref Guid events, out Microsoft.VisualStudio.OLE.Interop.IConnectionPoint point)
         {
             point = ComProxy.CreateForAny<Microsoft.VisualStudio.OLE.Interop.IConnectionPoint>(this);
         }
 
-        public void Advise(object sink, out uint cookie) { cookie = 1; }
+        public void Advise(object sink, out uint cookie)
+        {
+            sinks.Add(sink);
+            cookie = (uint)sinks.Count;
+        }
 
+        /// <summary>
+        /// Closes the frame; a dirty document is saved to its file when the options say so.
+        /// </summary>
         public int CloseFrame(uint options)
         {
+            if (dirty && options == (uint)__FRAMECLOSE.FRAMECLOSE_SaveIfDirty)
+                File.WriteAllText(Path, Text);
             Closed = true;
             return 0;
         }

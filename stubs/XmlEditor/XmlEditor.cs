@@ -426,7 +426,8 @@ namespace Microsoft.XmlEditor
         }
 
         /// <summary>
-        /// XML has no method tips, so its sources make no method tip window.
+        /// XML has no method tips, so its sources have method data without a method tip window
+        /// (a COM class, which can't be made here), never displayed.
         /// </summary>
         public override Source CreateSource(IVsTextLines buffer)
         {
@@ -437,7 +438,10 @@ namespace Microsoft.XmlEditor
         {
             public XmlSource(LanguageService service, IVsTextLines buffer, Colorizer colorizer) : base(service, buffer, colorizer) { }
 
-            public override MethodData CreateMethodData() { return null; }
+            public override MethodData CreateMethodData()
+            {
+                return (MethodData)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MethodData));
+            }
 
             public bool FirstParseBegun;
         }
