@@ -99,7 +99,7 @@ namespace Quavetia.Generator
             XmlReader modelRdr = BuildModel(files, model);
             // A licence or model load error stops generation before the usage report and before
             // any generator runs.
-            if (HasErrors) return false;
+            if (HasErrors) { if (modelRdr != null) modelRdr.Close(); return false; }
 
             ReportUsage(model.CreateNavigator());
             // run generation for each generator in turn
@@ -335,6 +335,7 @@ namespace Quavetia.Generator
                             }
                         }
                     });
+                    t.IsBackground = true;
                     t.Start();
                 }
             } catch (Exception) {

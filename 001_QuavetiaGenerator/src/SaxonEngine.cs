@@ -193,8 +193,9 @@ namespace Quavetia.Generator
             	    // Example: quote content starting at c 10 with offset 5 gives column 15.
             	    column = c + offset;
                     // An offset past the line end carries onto the next lines, counting 1 for each
-                    // line break, so a long multi-line attribute still lands on its real row.
-                    while (column >= lines[line-1].Length && line <= lines.Length)
+                    // line break, so a long multi-line attribute still lands on its real row; it
+                    // stops at the last line.
+                    while (line < lines.Length && column >= lines[line-1].Length)
                     {
                         column -= lines[line-1].Length + 1;
                         ++line;
