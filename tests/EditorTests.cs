@@ -97,7 +97,7 @@ namespace Quavetia.Tests
             Assert.IsType<QuavetiaDeclarations>(decls);
             Assert.Equal(1, decls.GetCount());
             Assert.Equal("money", decls.GetName(0));
-            Assert.Equal("An amount of money", decls.GetDescription(0));
+            Assert.Equal("An amount of the shop's money", decls.GetDescription(0));
             TextSpan extent = new TextSpan();
             Assert.Equal("acme.money", decls.OnCommit(doc.View, "acme.mo", '\0', 0, ref extent));
 
@@ -116,7 +116,7 @@ namespace Quavetia.Tests
             int line, col;
             TextSpan span;
             // after the other document's parse, the answer still comes from this document's own parse
-            Assert.Equal("An amount of money", Parse(doc, "\"money", ParseReason.QuickInfo, out line, out col).GetDataTipText(line, col, out span));
+            Assert.Equal("An amount of the shop's money", Parse(doc, "\"money", ParseReason.QuickInfo, out line, out col).GetDataTipText(line, col, out span));
             Assert.Equal(new TextSpan { iStartLine = line, iStartIndex = col, iEndLine = line, iEndIndex = col + 5 }, span);
             Assert.Null(Parse(doc, "\"text", ParseReason.QuickInfo, out line, out col).GetDataTipText(line, col, out span));
         }
@@ -205,9 +205,11 @@ namespace Quavetia.Tests
             sink.AddError(type, "attribute value", ErrorSeverity.Error, ErrorPart.Value);
             sink.AddError(type, "attribute", ErrorSeverity.Error, ErrorPart.All);
 
-            var errors = ((System.Collections.ArrayList)typeof(AuthoringSink).GetField("errors", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(sink))
-                .Cast<object>().Select(e => (TextSpan)e.GetType().GetField("context", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance).GetValue(e)).ToList();
-            Assert.Equal(new[] { Span(1, 3, 8), Span(1, 2, 37), Span(1, 29, 34), Span(1, 23, 35) }, errors);
+            var nodes = ((System.Collections.ArrayList)typeof(AuthoringSink).GetField("errors", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(sink)).Cast<object>().ToList();
+            Func<string, System.Collections.Generic.IEnumerable<object>> value = name => nodes.Select(e => e.GetType().GetField(name).GetValue(e));
+            Assert.Equal(new[] { Span(1, 3, 8), Span(1, 2, 37), Span(1, 29, 34), Span(1, 23, 35) }, value("context").Cast<TextSpan>());
+            // the warning is reported as an error too, as the sink reports everything
+            Assert.All(value("severity"), s => Assert.Equal(Severity.Error, (Severity)s));
         }
 
         [Fact]

@@ -74,7 +74,7 @@ namespace Quavetia.Tests
 
             Description desc = new Description();
             children.FillDescription2(0, 0, ComProxy.Create<IVsObjectBrowserDescription3>(desc));
-            Assert.Equal("type money\nAn amount of money", string.Concat(desc.Texts));
+            Assert.Equal("type money\nAn amount of the shop's money", string.Concat(desc.Texts));
 
             int ok;
             children.CanGoToSource(1, VSOBJGOTOSRCTYPE.GS_DEFINITION, out ok);

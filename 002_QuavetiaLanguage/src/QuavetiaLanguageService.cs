@@ -76,7 +76,7 @@ namespace Quavetia.Language
           SourceContext span = part == ErrorPart.Name && tag.Name != null ? tag.Name.SourceContext :
             part == ErrorPart.Value && tag.Value != null ? tag.Value.SourceContext : tag.SourceContext;
           Microsoft.VisualStudio.Package.Severity severity = sev == ErrorSeverity.Error ? Microsoft.VisualStudio.Package.Severity.Error : Microsoft.VisualStudio.Package.Severity.Warning;
-          base.AddError(node.BaseURI, message, span.GetTextSpan(), severity);
+          AddError(node.BaseURI, message, span.GetTextSpan(), severity, TaskCategory.BuildCompile);
         }
       }
     }

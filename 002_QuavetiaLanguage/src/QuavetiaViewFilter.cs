@@ -181,8 +181,10 @@ namespace Quavetia.Language
                 string path = XmlEditorHelper.GetXPath(cur, nsMgr);
                 XPathNavigator context = XmlEditorHelper.LocateContext(pmm.GetModel().CreateNavigator(), path, nsMgr, out path);
 
-                // rename all references
-                pmm.Rename(context, oldName, dlg.GetNewName(), dlg.GetKeepDocsOpen());
+                // rename all references, once the node is found in the model (nothing is left
+                // unresolved)
+                if (String.IsNullOrEmpty(path))
+                    pmm.Rename(context, oldName, dlg.GetNewName(), dlg.GetKeepDocsOpen());
             }
 
             int line, col;

@@ -412,9 +412,8 @@ namespace Quavetia.Language
         public int GetCategoryField2(uint index, int Category, out uint pfCatField)
         {
             pfCatField = 0;
-            // NullIndex asks about this list itself; children is not checked for null on other
-            // indexes.
-            SymbolList node = (index == NullIndex) ? this : (index < children.Count ? children[(int)index] : null);
+            // NullIndex asks about this list itself; other indexes need populated children.
+            SymbolList node = (index == NullIndex) ? this : (children != null && index < children.Count ? children[(int)index] : null);
             if (node != null && node.categories.TryGetValue(Category, out pfCatField))
                 return VSConstants.S_OK;
             return VSConstants.E_FAIL;
@@ -584,7 +583,7 @@ namespace Quavetia.Language
 
             String name;
             ErrorHandler.ThrowOnFailure(pNavInfoNode.get_Name(out name));
-            for (int i = 0; i < children.Count; i++)
+            for (int i = 0; children != null && i < children.Count; i++)
             {
                 // The search text (fqn) is matched first, then the display name, both
                 // case-insensitively.

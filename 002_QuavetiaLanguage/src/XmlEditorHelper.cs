@@ -100,8 +100,10 @@ namespace Quavetia.Language
                         xpath += first ? "[" : " and ";
                         // Each element step carries every attribute as a predicate, e.g.
                         // item[@name='a' and @id='2'], so the path can pick one element among
-                        // same-named siblings; values are quoted with single quotes as they stand.
-                        xpath += String.Format("@{0}='{1}'", GetQualifiedName(attr, nsMgr), attr.LiteralValue);
+                        // same-named siblings; values are quoted as they stand, with double quotes
+                        // when they hold an apostrophe.
+                        xpath += String.Format("@{0}={2}{1}{2}", GetQualifiedName(attr, nsMgr), attr.LiteralValue,
+                                               attr.LiteralValue.Contains("'") ? "\"" : "'");
                         first = false;
                     }
                     if (!first) xpath += "]";
