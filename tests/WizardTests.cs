@@ -26,12 +26,13 @@ namespace Quavetia.Tests
         public void RunStartedSharesParametersAcrossProjects()
         {
             var first = new Dictionary<string, string> { { "$shr.Company$", "Acme" } };
-            var second = new Dictionary<string, string> { { "$shr.Company$", "Other" }, { "$ns$", "$safeprojectname$.Data" }, { "$safeprojectname$", "Acme.Core" }, { "$x$", "$unknown$" } };
+            var second = new Dictionary<string, string> { { "$shr.Company$", "Other" }, { "$ns$", "$safeprojectname$.Data" }, { "$safeprojectname$", "Acme.Core" }, { "$x$", "$unknown$" }, { "$title$", "$safeprojectname$ of $shr.Company$" } };
             Program.Run(solution, new Dictionary<string, string>(), first, second);
             Assert.Equal("Acme.Core.Data", second["$ns$"]);
             Assert.Equal("$unknown$", second["$x$"]);
+            Assert.Equal("Acme.Core of Other", second["$title$"]);
             Assert.Equal("Other", second["$shr.Company$"]);
-            Assert.Equal("Acme.Services", second["$shr.Services"]);
+            Assert.Equal("Acme.Services", second["$shr.Services$"]);
 
             var next = new Dictionary<string, string>();
             Program.Run(solution, new Dictionary<string, string>(), next);

@@ -118,10 +118,10 @@ namespace Quavetia.Project.Wizard
             this.dte = (_DTE)automationObject;
 
             // first check for any unresolved shared $vars$ and replace them with values from dictionary
-            foreach (var p in replacementsDictionary.Select(par => new { par, matches = Regex.Matches(par.Value, @"\$.*\$").Cast<Match>() })
+            foreach (var p in replacementsDictionary.Select(par => new { par, matches = Regex.Matches(par.Value, @"\$.*?\$").Cast<Match>() })
                 .Where(m => m.matches.Count() > 0 && m.matches.All(r => replacementsDictionary.ContainsKey(r.Value)))
                 .Select(m => m.par).ToList())
-                replacementsDictionary[p.Key] = Regex.Replace(p.Value, @"\$.*\$", m => replacementsDictionary[m.Value]);
+                replacementsDictionary[p.Key] = Regex.Replace(p.Value, @"\$.*?\$", m => replacementsDictionary[m.Value]);
 
             // A multi-project run begins a new solution, so values left from an earlier solution
             // must not carry over.
@@ -146,9 +146,9 @@ namespace Quavetia.Project.Wizard
                 {
                     if (prop.Name == "QuavetiaProjectType")
                     {
-                        // A project whose QuavetiaProjectType is "Web" makes "$shr.Web" resolve to
+                        // A project whose QuavetiaProjectType is "Web" makes "$shr.Web$" resolve to
                         // that project's name.
-                        string param = "$shr." + prop.Value;
+                        string param = "$shr." + prop.Value + "$";
                         SetSharedParam(param, prj.Name);
                     }
                 }
