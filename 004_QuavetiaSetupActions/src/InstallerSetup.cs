@@ -124,9 +124,9 @@ namespace Quavetia.Setup.Actions
             UIntPtr result;
             // Broadcasting WM_SETTINGCHANGE with "Environment" asks every top-level window to
             // reload environment variables, so new processes they start see the change. The result
-            // is ignored, so a failed broadcast never fails the setup.
+            // is ignored, so a failed broadcast never fails the setup; hung windows are skipped.
             SendMessageTimeout(HWND_BROADCAST, WM_SETTINGCHANGE,
-                (UIntPtr)0, "Environment", SendMessageTimeoutFlags.SMTO_NORMAL,
+                (UIntPtr)0, "Environment", SendMessageTimeoutFlags.SMTO_ABORTIFHUNG,
                 10000, out result);
 
         }
