@@ -19,9 +19,9 @@ namespace Quavetia.Generator
         protected QuavetiaGeneration task;
 
         /// <summary>
-        /// Create a genereion engine of the right type based on the generator.
+        /// Create a generation engine of the right type based on the generator.
         /// </summary>
-        /// <param name="task">MSBuilld task that is calling generation</param>
+        /// <param name="task">MSBuild task that is calling generation</param>
         /// <param name="generator">Path to the generator script</param>
         /// <returns></returns>
         public static GenEngine GetEngine(QuavetiaGeneration task, string generator)

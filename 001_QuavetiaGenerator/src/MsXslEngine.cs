@@ -73,7 +73,7 @@ namespace Quavetia.Generator
         {
             // The output path comes from the OutputPath parameter, so it must be set from
             // generator metadata before Run is called.
-            string dummy, path = Convert.ToString((args.GetParam("OutputPath", "")));
+            string file, path = Convert.ToString(args.GetParam(Const.PropOutputPath, ""));
             Stream stream = null;
             try {
                 try {
@@ -84,7 +84,7 @@ namespace Quavetia.Generator
                     // Create truncates an existing file, so no old bytes are left at the end.
                     xsl.Transform(model, args, stream = File.Open(path, FileMode.Create));
                 } catch (XsltException ex) {
-                    dummy = null;
+                    file = null;
                     string error = ex.Message;
                     int line = 0, col = 0;
                     // When the exception has no line number, the location is taken from the
@@ -92,8 +92,8 @@ namespace Quavetia.Generator
                     // the caller's generic handler.
                     if (ex.LineNumber > 0) {
                         task.LogXsltException(ex);
-                    } else if (GetErrorLocation(ref error, ref dummy, ref line, ref col)) {
-                        task.LogError(null, null, ex.HelpLink, dummy, line, col, line, col, error);
+                    } else if (GetErrorLocation(ref error, ref file, ref line, ref col)) {
+                        task.LogError(null, null, ex.HelpLink, file, line, col, line, col, error);
                     } else throw ex;
                 }
             }

@@ -4,7 +4,7 @@ namespace Quavetia.Generator
 {
     public class OutputFile
     {
-        const string PfxTemp = ".tmp";
+        const string SfxTemp = ".tmp";
         private FileInfo file;
         private Stream stream;
         private bool isTemporary;
@@ -15,7 +15,7 @@ namespace Quavetia.Generator
             isTemporary = makeTemporary;
             // With makeTemporary, writes go to path plus ".tmp", and Path strips that suffix again
             // to give the real target.
-            file = new FileInfo(path + (makeTemporary? PfxTemp : ""));
+            file = new FileInfo(path + (makeTemporary? SfxTemp : ""));
             // The target folder is created up front, so generated files may land in new folders.
             if (!file.Directory.Exists)
                 file.Directory.Create();
@@ -23,7 +23,7 @@ namespace Quavetia.Generator
 
         public string Path
         {
-            get { return isTemporary ? file.FullName.Substring(0, file.FullName.Length - PfxTemp.Length) 
+            get { return isTemporary ? file.FullName.Substring(0, file.FullName.Length - SfxTemp.Length) 
                 : file.FullName; }
         }
 

@@ -26,10 +26,10 @@ namespace Quavetia.Generator
         /// </summary>
         protected string[] suffixes = new string[]
         {
-            "-category",
-            "-name",
-            "-desc",
-            "-type",
+            Const.ParamSfxCategory,
+            Const.ParamSfxName,
+            Const.ParamSfxDesc,
+            Const.ParamSfxType,
         };
 
         private const string UsageUrl = @"http://usage.example/System/Usage.aspx";
@@ -159,9 +159,9 @@ namespace Quavetia.Generator
             }
             // The "-param" suffix is stripped, for example "Namespace-param" becomes the script
             // parameter "Namespace".
-            if (!s.EndsWith("-param")) return false; // not a parameter
+            if (!s.EndsWith(Const.ParamSfx)) return false; // not a parameter
             // this is custom parameter to be passed as-is
-            engine.SetParameter(s.Substring(0, s.Length - "-param".Length), gen.GetMetadata(s));
+            engine.SetParameter(s.Substring(0, s.Length - Const.ParamSfx.Length), gen.GetMetadata(s));
             return true;
         }
 
@@ -170,8 +170,8 @@ namespace Quavetia.Generator
             string opt;
             // Acts only on DbConnectionNeededFor set to "DbSchema". Any other value of that
             // property falls through to be passed as a plain parameter.
-            if (s != "DbConnectionNeededFor" || gen.GetMetadata(s) != "DbSchema") return false;
-            string conn = gen.GetMetadata("DbConnection");
+            if (s != Const.PropDbConnectionNeededFor || gen.GetMetadata(s) != Const.DbConnForDbSchema) return false;
+            string conn = gen.GetMetadata(Const.PropDbConnection);
             if (string.IsNullOrEmpty(conn))
                 throw new Exception("DB connection string must be specified for the generator " + gen.GetMetadata("Name"));
 
@@ -179,9 +179,9 @@ namespace Quavetia.Generator
             if (meta == null)
                 throw new Exception("Database supplied in the connection string cannot be determined or is not supported.");
 
-            string db = gen.GetMetadata("Database");
+            string db = gen.GetMetadata(Const.PropDatabase);
             if (string.IsNullOrEmpty(db)) {
-                engine.SetParameter("Database", meta.GetDatabase());
+                engine.SetParameter(Const.PropDatabase, meta.GetDatabase());
                 LogMessage(MessageImportance.High, "Database parameter not specified, using {0}.", meta.GetDatabase());
             } else if (db != meta.GetDatabase()) {
                 // A mismatch is only reported. The supplied Database value is still passed on
@@ -190,23 +190,23 @@ namespace Quavetia.Generator
             }
             LogMessage(MessageImportance.Normal, "Reading database metadata...");
 
-            opt = gen.GetMetadata("DbExcludeTables");
+            opt = gen.GetMetadata(Const.PropDbExcludeTables);
             if (!string.IsNullOrEmpty(opt)) meta.ExcludeTables = Const.SplitValues(opt);
             int timeout;
             // A missing or non-numeric DbTimeout leaves the metadata reader's own timeout in
             // place.
-            if (int.TryParse(gen.GetMetadata("DbTimeout"), out timeout))
+            if (int.TryParse(gen.GetMetadata(Const.PropDbTimeout), out timeout))
                 meta.SetTimeout(timeout);
 
             // check for case-sensitive DB server
             if (meta.IsDbCaseSensitive()) {
-                opt = gen.GetMetadata("DbCase");
+                opt = gen.GetMetadata(Const.PropDbCase);
                 if (string.IsNullOrEmpty(opt)) {
                     LogMessage(MessageImportance.High, "The database is case-sensitive and the DB case parameter is not supplied. Using camel case for database object names.");
                     // A case-sensitive server with no DbCase defaults to camel case. A different
                     // supplied value is kept, with only a message.
-                    engine.SetParameter("DbCase", "camel");
-                } else if (opt != "camel") {
+                    engine.SetParameter(Const.PropDbCase, Const.DbCaseCamel);
+                } else if (opt != Const.DbCaseCamel) {
                     LogMessage(MessageImportance.High, "The database is case-sensitive but supplied DB case parameter is not camel case.");
                 }
             }

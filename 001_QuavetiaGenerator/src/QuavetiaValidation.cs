@@ -56,8 +56,8 @@ namespace Quavetia.Generator
                 args.XsltMessageEncountered += new XsltMessageEncounteredEventHandler(OnXslMessage);
                 // The stylesheet reports findings through this sink, which turns them into build
                 // errors and warnings at node positions.
-                args.AddExtensionObject("urn:quavetia-net:sink", new ErrorSink(AddError));
-                args.AddExtensionObject("urn:quavetia-net:schema", new XmlSchemaInfoProvider(model.GetXmlDocument()));
+                args.AddExtensionObject(Const.UrnQuavetiaNetSink, new ErrorSink(AddError));
+                args.AddExtensionObject(Const.UrnQuavetiaNetSchema, new XmlSchemaInfoProvider(model.GetXmlDocument()));
 
                 XslCompiledTransform trans = new XslCompiledTransform();
                 // Trusted settings allow script and document calls in the validating stylesheet;
@@ -101,6 +101,5 @@ namespace Quavetia.Generator
             else if (sev == ErrorSeverity.Warning)
                 LogWarning(Subcategory, null, null, node.BaseURI, line, column, line, column, message);
         }
-        private Dictionary<string, Microsoft.Build.Framework.MessageImportance> severities = new Dictionary<string, Microsoft.Build.Framework.MessageImportance>();
     }
 }

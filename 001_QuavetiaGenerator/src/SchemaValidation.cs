@@ -40,7 +40,7 @@ namespace Quavetia.Generator
         private string schema;
 
         /// <summary>
-        /// The files to perform the scheval validation on.
+        /// The files to perform the schema validation on.
         /// </summary>
         [Required]
         public ITaskItem[] Files {
@@ -75,8 +75,8 @@ namespace Quavetia.Generator
                     {
                         string sev = a[1].Trim();
                         severities[a[0].Trim()] = 
-                            sev == "2" ? MessageImportance.High :
-                            sev == "1" ? MessageImportance.Normal : MessageImportance.Low;
+                            sev == SevErr ? MessageImportance.High :
+                            sev == SevWarn ? MessageImportance.Normal : MessageImportance.Low;
                     }
                 }
             }
