@@ -198,7 +198,7 @@ namespace Quavetia.Language
                 xslArgs.XsltMessageEncountered += language.OnXslMessage;
                 xslArgs.AddParam("renameContext", "", node);
                 RenameNodes renameNodes = new RenameNodes();
-                xslArgs.AddExtensionObject("urn:quavetia-net:library", renameNodes);
+                xslArgs.AddExtensionObject(Const.UrnQuavetiaNetLibrary, renameNodes);
                 // The output is discarded. The transform runs only so that renameNodes gets
                 // filled.
                 language.GetSymbolBrowsingXsl().Transform(GetModel(), xslArgs, new StringWriter());
@@ -234,7 +234,7 @@ namespace Quavetia.Language
                     // WasOpen is set only for documents this rename opened itself. Those are
                     // closed again unless keepDocsOpen is set.
                     if (!keepDocsOpen && info.WasOpen)
-                        info.WindowFrame.CloseFrame(66048u);
+                        info.WindowFrame.CloseFrame((uint)__FRAMECLOSE.FRAMECLOSE_SaveIfDirty);
                 }
             }
             catch (Exception ex)
@@ -370,16 +370,16 @@ namespace Quavetia.Language
             switch (Category)
             {
                 case (int)LIB_CATEGORY.LC_LISTTYPE:
-                    pgrfCatField = 17;
+                    pgrfCatField = (uint)(_LIB_LISTTYPE.LLT_HIERARCHY | _LIB_LISTTYPE.LLT_PHYSICALCONTAINERS);
                     break;
                 case (int)LIB_CATEGORY.LC_NODETYPE:
-                    pgrfCatField = 4;
+                    pgrfCatField = (uint)_LIBCAT_NODETYPE.LCNT_PROJECT;
                     break;
                 case (int)_LIB_CATEGORY2.LC_PHYSICALCONTAINERTYPE:
-                    pgrfCatField = 1; 
+                    pgrfCatField = (uint)_LIBCAT_PHYSICALCONTAINERTYPE.LCPT_GLOBAL;
                     break;
                 case (int)_LIB_CATEGORY2.LC_HIERARCHYTYPE:
-                    pgrfCatField = 4; 
+                    pgrfCatField = (uint)_LIBCAT_HIERARCHYTYPE.LCHT_BASESANDINTERFACES;
                     break;
                 case (int)LIB_CATEGORY.LC_MEMBERTYPE:
                 case (int)LIB_CATEGORY.LC_CLASSTYPE:

@@ -52,7 +52,7 @@ namespace Quavetia.Language {
 			Member m = new Member();
 			m.FromXml(nav);
 			members.Add(m);
-			return "ok";
+			return QuavetiaScope.ResultOk;
 		}
 
 		public string AddMembers(XPathNodeIterator iter) {
@@ -63,7 +63,7 @@ namespace Quavetia.Language {
 			// alone stay unsorted until then.
 			members.Sort();
 			// Returns "" when the iterator matched nothing.
-			return iter.Count > 0 ? "ok" : "";
+			return iter.Count > 0 ? QuavetiaScope.ResultOk : "";
 		}
 
         #region Override methods from class Declarations

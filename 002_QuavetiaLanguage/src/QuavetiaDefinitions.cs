@@ -48,7 +48,7 @@ namespace Quavetia.Language
                 span.iEndIndex = span.iStartIndex;
             }
             location = iter.Current.BaseURI;
-            return "ok";
+            return QuavetiaScope.ResultOk;
         }
     }
 }

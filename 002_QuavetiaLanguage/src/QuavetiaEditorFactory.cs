@@ -19,12 +19,12 @@ namespace Quavetia.Language
     /// The LanguageService extensibility class takes care of much of the work of implementing
     /// this properly and even provides separate views for free!
     /// </summary>
-    [Guid("22237abb-b8bc-4c10-85ee-3740793cba98")]
+    [Guid(Const.GuidQuavetiaEditorFactoryString)]
     [ComVisible(true)]
     public class QuavetiaEditorFactory : EditorFactory
     {
         // options for closing the temporary XML editor frame without saving
-        private const uint CloseFrameOptions = 0x10100;
+        private const uint CloseFrameOptions = (uint)__FRAMECLOSE.FRAMECLOSE_NoSave;
 
         private bool isBaseXmlInitialized = false;
         /// <summary>

@@ -41,7 +41,7 @@ namespace Quavetia.Language {
 	[ProvideEditorLogicalView(typeof(QuavetiaEditorFactory), "{7651a700-06e5-11d1-8ebd-00a0c90f26ea}", IsTrusted = true)]
 	// Register the package - used to make registry entries.
 	[ComVisible(true)]
-	[Guid("B2580312-0BE7-4148-A0A8-831B6314C8AD")]
+	[Guid(GuidList.guidQuavetiaEditorPkgString)]
 	public class QuavetiaEditorPackage : Package {
 		/// <summary>
 		/// Default constructor of the package.

@@ -21,7 +21,7 @@ namespace Quavetia.Language
   [PackageRegistration(UseManagedResourcesOnly = true)]
   [ProvideLoadKey("Standard", "1.0", "Quavetia Language", "Example Tools Inc.", 100)]
   [ComVisible(true)]
-  [Guid("73F407C9-0728-48BE-A1B5-C7ABEBC9F376")]
+  [Guid(GuidList.guidQuavetiaLanguagePkgString)]
   [ProvideLanguageService(typeof(QuavetiaLanguageService), "Quavetia", 102,
         CodeSense = true, CodeSenseDelay = 500, MatchBraces = true,
         MatchBracesAtCaret = false, MaxErrorMessages = 100, QuickInfo = true,
@@ -37,7 +37,7 @@ namespace Quavetia.Language
       System.Diagnostics.Trace.WriteLine(string.Format(
         CultureInfo.CurrentCulture, "Entering constructor for: {0}", this.ToString()));
 
-      IServiceContainer container = (IServiceContainer)this;
+      IServiceContainer container = this;
       // Exposes this package as the XML editor package service so the language service can find
       // it, for instance to get the output window.
       container.AddService(typeof(Microsoft.XmlEditor.Package), this, false);
@@ -69,7 +69,7 @@ namespace Quavetia.Language
       EnvDTE.DTE vs = (EnvDTE.DTE)GetService(typeof(EnvDTE.DTE));
       // The licence lookup is given the main window handle, presumably as an owner for any licence
       // UI it shows.
-      return QuavetiaLicense.GetCurrentLicense(((EnvDTE._DTE)vs).MainWindow.HWnd);
+      return QuavetiaLicense.GetCurrentLicense(vs.MainWindow.HWnd);
     }
 
     /// <summary>

@@ -47,9 +47,9 @@ namespace Quavetia.Language
     /// Only walks the iterator to its end; any work happens as a side effect of moving through the
     /// nodes.
     /// </summary>
-    public void Watch(String msg, System.Xml.XPath.XPathNodeIterator n1)
+    public void Watch(String msg, System.Xml.XPath.XPathNodeIterator nodes)
     {
-      while (n1.MoveNext())
+      while (nodes.MoveNext())
       {
       }
     }
@@ -224,7 +224,7 @@ namespace Quavetia.Language
   /// This is the class which provides most of the language
   /// specific services.
   /// </summary>
-  [Guid("9e2fa0f1-6555-4481-b629-db0418d22851")]
+  [Guid(Const.GuidQuavetiaLanguageString)]
   [ComVisible(true)]
   public class QuavetiaLanguageService : XmlLanguageService, IVsOutliningCapableLanguage, IQuavetiaLanguage
   {
@@ -486,8 +486,8 @@ namespace Quavetia.Language
         parms.AddParam("file", "", new Uri(file).AbsoluteUri);
         // Stylesheet extension objects: the error sink adds to the current parse's errors, and the
         // schema provider answers schema questions about the model.
-        parms.AddExtensionObject("urn:quavetia-net:sink", new ErrorSink(currSink.AddError));
-        parms.AddExtensionObject("urn:quavetia-net:schema", new XmlSchemaInfoProvider(model.GetXmlDocument()));
+        parms.AddExtensionObject(Const.UrnQuavetiaNetSink, new ErrorSink(currSink.AddError));
+        parms.AddExtensionObject(Const.UrnQuavetiaNetSchema, new XmlSchemaInfoProvider(model.GetXmlDocument()));
 
         String xslFile = Environment.ExpandEnvironmentVariables(XslHome + "validation.xsl");
         if (xslValidation == null || xslValidationLoadTime < File.GetLastWriteTime(xslFile)) {
@@ -520,7 +520,7 @@ namespace Quavetia.Language
         if (tsk != null) // This is a task we want to process. Replace it with our own.  
         {
           int markertype = 0;
-          if (tsk != null && tsk.TextLineMarker != null)
+          if (tsk.TextLineMarker != null)
             tsk.TextLineMarker.GetType(out markertype);
           // Replaces each document task with one whose navigation uses the XML editor helper; the
           // other fields are copied one by one.

@@ -6,6 +6,7 @@ using System.IO;
 using System.Xml;
 using System.Xml.XPath;
 using System.Xml.Xsl;
+using Quavetia.Shared;
 using AuthoringScope = Microsoft.VisualStudio.Package.AuthoringScope;
 
 namespace Quavetia.Language
@@ -140,8 +141,8 @@ namespace Quavetia.Language
             if (cmd == VSConstants.VSStd97CmdID.GotoDefn)
             {
                 QuavetiaDefinitions defn = new QuavetiaDefinitions(langSvc);
-                string out1 = RunIntellisense(CmdGotoDefinition, line, col, defn);
-                if (!string.IsNullOrEmpty(out1))
+                string result = RunIntellisense(CmdGotoDefinition, line, col, defn);
+                if (!string.IsNullOrEmpty(result))
                 {
                     span = defn.GetSpan();
                     XmlEditorHelper.NavigateTo(langSvc.Site, defn.GetLocation(), span);
@@ -202,7 +203,7 @@ namespace Quavetia.Language
                 // The callback is bound to the same namespace URI as the one used in SymbolList,
                 // so the style sheet calls back into this object to add results.
                 if (callback != null)
-                    parms.AddExtensionObject("urn:quavetia-net:declarations", callback);
+                    parms.AddExtensionObject(Const.UrnQuavetiaNetDeclarations, callback);
 
                 // call XSLT to get the results
                 StringWriter output = new StringWriter();

@@ -124,7 +124,7 @@ namespace Quavetia.Language
             if (ErrorHandler.Failed(TextView.GetCaretPos(out line, out col))) return null;
             XmlDocument doc = parse ? 
                 languageService.GetParseTree(Source, TextView, line, col, ParseReason.QuickInfo) : 
-                (XmlDocument)languageService.CurrentXmlDocument;
+                languageService.CurrentXmlDocument;
             NodeFinder finder = doc == null ? null : doc.SearchForNodeAtPosition(line, col);
             return finder == null ? null : finder.XmlNode;
         }

@@ -61,7 +61,7 @@ namespace Quavetia.Language
                 solution.UnadviseSolutionEvents(cookie);
                 Guid cat = Guid.Empty;
                 IEnumHierarchies iter;
-                solution.GetProjectEnum(1, ref cat, out iter);
+                solution.GetProjectEnum((uint)__VSENUMPROJFLAGS.EPF_LOADEDINSOLUTION, ref cat, out iter);
                 IVsHierarchy[] prjs = new IVsHierarchy[1];
                 uint pr;
                 while (iter.Next(1, prjs, out pr) == VSConstants.S_OK)

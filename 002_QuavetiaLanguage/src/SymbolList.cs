@@ -7,6 +7,7 @@ using System.IO;
 using System.Xml;
 using System.Xml.XPath;
 using System.Xml.Xsl;
+using Quavetia.Shared;
 
 namespace Quavetia.Language
 {
@@ -54,7 +55,7 @@ namespace Quavetia.Language
         // captured object type and other data
         private uint type = 0;
         /// <summary>
-        /// The key is the category id; 6 stores the list type (see GetListType and
+        /// The key is the category id; LC_LISTTYPE stores the list type (see GetListType and
         /// GetReferenceList).
         /// </summary>
         private Dictionary<int, uint> categories = new Dictionary<int, uint>();
@@ -118,9 +119,9 @@ namespace Quavetia.Language
         public SymbolList GetReferenceList()
         {
             SymbolList refList = new SymbolList(mgr);
-            refList.type = 0x00002000 /*LLT_USERCONTEXT*/;
+            refList.type = (uint)_LIB_LISTTYPE.LLT_REFERENCES;
 
-            refList.SetCategory(6, refList.type); // set list type
+            refList.SetCategory((int)LIB_CATEGORY.LC_LISTTYPE, refList.type); // set list type
 
             refList.sourceContext = sourceContext;
 
@@ -142,7 +143,7 @@ namespace Quavetia.Language
                 parms.XsltMessageEncountered += new XsltMessageEncounteredEventHandler(mgr.GetLanguageService().OnXslMessage);
 
                 // add a parameter for package context
-                if ((type & 0x00002000 /*LLT_USERCONTEXT*/) > 0 && sourceContext != null)
+                if ((type & (uint)_LIB_LISTTYPE.LLT_REFERENCES) > 0 && sourceContext != null)
                     parms.AddParam("context", "", sourceContext);
                 else if (childContext != null)
                     parms.AddParam("context", "", childContext);
@@ -150,7 +151,7 @@ namespace Quavetia.Language
                     parms.AddParam("context", "", mgr.GetModel(false));
 
                 // add a callback extension object 
-                parms.AddExtensionObject("urn:quavetia-net:library", this);
+                parms.AddExtensionObject(Const.UrnQuavetiaNetLibrary, this);
 
                 // call XSLT to populate the list
                 langSvc.GetSymbolBrowsingXsl().Transform(
@@ -213,7 +214,7 @@ namespace Quavetia.Language
         public uint GetListType()
         {
             uint type = 0;
-            this.categories.TryGetValue(6, out type);
+            this.categories.TryGetValue((int)LIB_CATEGORY.LC_LISTTYPE, out type);
             return type;
         }
 
