@@ -126,7 +126,7 @@ namespace Quavetia.Setup.Actions
             // reload environment variables, so new processes they start see the change. The result
             // is ignored, so a failed broadcast never fails the setup; hung windows are skipped.
             SendMessageTimeout(HWND_BROADCAST, WM_SETTINGCHANGE,
-                (UIntPtr)0, "Environment", SendMessageTimeoutFlags.SMTO_ABORTIFHUNG,
+                UIntPtr.Zero, "Environment", SendMessageTimeoutFlags.SMTO_ABORTIFHUNG,
                 10000, out result);
 
         }

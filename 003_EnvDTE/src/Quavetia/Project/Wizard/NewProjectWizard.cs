@@ -85,28 +85,28 @@ namespace Quavetia.Project.Wizard
                     {
                         ServiceProvider serviceProvider = new ServiceProvider(dte as Microsoft.VisualStudio.OLE.Interop.IServiceProvider);
                         IVsSolution sln = serviceProvider.GetService(typeof(SVsSolution)) as IVsSolution;
-                        IVsHierarchy svrHierarchy;
+                        IVsHierarchy silverlightHierarchy;
                         // Every ".Web" in the web project's unique name is removed to find the
                         // client project. "A.Silverlight.Web" becomes "A.Silverlight".
-                        sln.GetProjectOfUniqueName(prj.FullName.Replace(".Web", ""), out svrHierarchy);
-                        IVsHierarchy clientHierarchy;
-                        sln.GetProjectOfUniqueName(prj.FullName, out clientHierarchy);
+                        sln.GetProjectOfUniqueName(prj.FullName.Replace(".Web", ""), out silverlightHierarchy);
+                        IVsHierarchy webHierarchy;
+                        sln.GetProjectOfUniqueName(prj.FullName, out webHierarchy);
 
                         // Only add silverlight output if none is linked yet
-                        IVsSilverlightProjectConsumer2 svrConsumer2 = clientHierarchy as IVsSilverlightProjectConsumer2;
+                        IVsSilverlightProjectConsumer2 webConsumer2 = webHierarchy as IVsSilverlightProjectConsumer2;
                         uint cOutputs = 0;
                         // If the hierarchy lacks this interface, cOutputs stays 0 and linking
                         // still proceeds.
-                        if (svrConsumer2 != null) svrConsumer2.CountOfSilverlightOutputs(out cOutputs);
+                        if (webConsumer2 != null) webConsumer2.CountOfSilverlightOutputs(out cOutputs);
 
-                        IVsSilverlightProjectConsumer svrConsumer = clientHierarchy as IVsSilverlightProjectConsumer;
-                        IVsSilverlightProject giraffeProject = svrHierarchy as IVsSilverlightProject;
+                        IVsSilverlightProjectConsumer webConsumer = webHierarchy as IVsSilverlightProjectConsumer;
+                        IVsSilverlightProject silverlightProject = silverlightHierarchy as IVsSilverlightProject;
                         // Linking needs both interfaces and no output already linked, so running
                         // again adds no duplicate link.
-                        if (svrConsumer != null && giraffeProject != null && cOutputs == 0)
+                        if (webConsumer != null && silverlightProject != null && cOutputs == 0)
                         {
                             // Add output containers (class libraries) to the ClientBin directory, but don't deploy.
-                            svrConsumer.LinkToSilverlightProject("ClientBin", true, false, giraffeProject);
+                            webConsumer.LinkToSilverlightProject("ClientBin", true, false, silverlightProject);
                         }
                     }
                 }
